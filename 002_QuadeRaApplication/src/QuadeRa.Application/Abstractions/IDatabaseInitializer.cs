@@ -1,0 +1,6 @@
+namespace QuadeRa.Application.Abstractions;
+
+public interface IDatabaseInitializer
+{
+    Task InitializeAsync(CancellationToken cancellationToken = default);
+}

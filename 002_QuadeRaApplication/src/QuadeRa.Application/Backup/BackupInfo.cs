@@ -1,0 +1,3 @@
+namespace QuadeRa.Application.Backup;
+
+public sealed record BackupInfo(string FilePath, DateTimeOffset CreatedAt, long SizeBytes);

@@ -1,0 +1,7 @@
+namespace QuadeRa.Application.CompanyLookup;
+
+public interface ICompanyLookupProvider
+{
+    string CountryCode { get; }
+    Task<CompanyLookupResult> LookupAsync(CompanyLookupRequest request, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,3 @@
+namespace QuadeRa.Application.Customers;
+
+public sealed record CustomerValidationIssue(string Field, string Message);

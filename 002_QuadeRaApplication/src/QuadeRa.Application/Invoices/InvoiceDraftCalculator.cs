@@ -1,0 +1,24 @@
+using QuadeRa.Domain.Entities;
+using QuadeRa.Domain.Enums;
+
+namespace QuadeRa.Application.Invoices;
+
+public static class InvoiceDraftCalculator
+{
+    public static decimal Recalculate(Invoice invoice)
+    {
+        foreach (var item in invoice.Items)
+            item.Recalculate();
+
+        return invoice.Items.Sum(x => x.LineTotal);
+    }
+
+    public static PaymentAccountType? RequiredPaymentAccountType(PaymentMethodType methodType)
+        => methodType switch
+        {
+            PaymentMethodType.BankTransfer => PaymentAccountType.Bank,
+            PaymentMethodType.BLIK => PaymentAccountType.BlikPhone,
+            PaymentMethodType.Card => PaymentAccountType.CardTerminal,
+            _ => null
+        };
+}
