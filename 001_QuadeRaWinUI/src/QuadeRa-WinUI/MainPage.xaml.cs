@@ -25,7 +25,7 @@ public sealed partial class MainPage
 
     private static string PaymentMethodName(PaymentMethodType type) => type switch
     {
-        PaymentMethodType.Transfer => "Przelew",
+        PaymentMethodType.BankTransfer => "Przelew",
         PaymentMethodType.Cash => "Gotówka",
         PaymentMethodType.Card => "Karta",
         PaymentMethodType.Blik => "BLIK",
@@ -35,7 +35,7 @@ public sealed partial class MainPage
 
     private static string PaymentAccountName(PaymentAccountType type) => type switch
     {
-        PaymentAccountType.BankAccount => "Rachunek bankowy",
+        PaymentAccountType.Bank => "Rachunek bankowy",
         PaymentAccountType.Blik => "BLIK",
         PaymentAccountType.PayPal => "PayPal",
         _ => "Rachunek"

@@ -67,7 +67,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
             Label = label.Trim(),
             Iban = type == QuadeRa.Domain.Enums.PaymentAccountType.Bank ? PaymentAccountValidator.NormalizeIbanOrNrb(iban) : null,
             NormalizedIban = type == QuadeRa.Domain.Enums.PaymentAccountType.Bank ? PaymentAccountValidator.NormalizeIbanOrNrb(iban) : null,
-            PhoneNumber = type == QuadeRa.Domain.Enums.PaymentAccountType.BLIK ? PaymentAccountValidator.NormalizeBlikIdentifier(phone) : null,
+            PhoneNumber = type == QuadeRa.Domain.Enums.PaymentAccountType.Blik ? PaymentAccountValidator.NormalizeBlikIdentifier(phone) : null,
             AccountEmail = type == QuadeRa.Domain.Enums.PaymentAccountType.PayPal ? Empty(email) : null,
             CurrencyCode = currency ?? "PLN",
             IsDefault = isDefault,
@@ -153,7 +153,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
 
     private static void NormalizeAccountFieldsForEdit(QuadeRa.Domain.Entities.PaymentAccount account)
     {
-        if (account.Type == QuadeRa.Domain.Enums.PaymentAccountType.BLIK &&
+        if (account.Type == QuadeRa.Domain.Enums.PaymentAccountType.Blik &&
             string.IsNullOrWhiteSpace(account.PhoneNumber) &&
             LooksLikeBlikAlias(account.Iban))
         {
@@ -325,9 +325,9 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
     }
     private static string PaymentMethodName(QuadeRa.Domain.Enums.PaymentMethodType type) => type switch
     {
-        QuadeRa.Domain.Enums.PaymentMethodType.Bank => "Przelew",
+        QuadeRa.Domain.Enums.PaymentMethodType.BankTransfer => "Przelew",
         QuadeRa.Domain.Enums.PaymentMethodType.Cash => "Gotówka",
-        QuadeRa.Domain.Enums.PaymentMethodType.BLIK => "BLIK",
+        QuadeRa.Domain.Enums.PaymentMethodType.Blik => "BLIK",
         QuadeRa.Domain.Enums.PaymentMethodType.PayPal => "PayPal",
         QuadeRa.Domain.Enums.PaymentMethodType.Card => "Karta",
         _ => "Inna"
@@ -336,7 +336,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
     private static string PaymentAccountTypeName(QuadeRa.Domain.Enums.PaymentAccountType type) => type switch
     {
         QuadeRa.Domain.Enums.PaymentAccountType.Bank => "Bank",
-        QuadeRa.Domain.Enums.PaymentAccountType.BLIK => "BLIK",
+        QuadeRa.Domain.Enums.PaymentAccountType.Blik => "BLIK",
         QuadeRa.Domain.Enums.PaymentAccountType.PayPal => "PayPal",
         _ => "Inny"
     };
@@ -344,7 +344,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
     private static string AccountData(QuadeRa.Domain.Entities.PaymentAccount account) => account.Type switch
     {
         QuadeRa.Domain.Enums.PaymentAccountType.Bank => account.Iban ?? string.Empty,
-        QuadeRa.Domain.Enums.PaymentAccountType.BLIK => account.PhoneNumber ?? string.Empty,
+        QuadeRa.Domain.Enums.PaymentAccountType.Blik => account.PhoneNumber ?? string.Empty,
         QuadeRa.Domain.Enums.PaymentAccountType.PayPal => account.AccountEmail ?? string.Empty,
         _ => account.Label
     };

@@ -129,7 +129,7 @@ public sealed class InvoiceRegisterWindow : Window
         var selectedCustomer=_selectedCustomerFilter?.Id is null?null:_selectedCustomerFilter.Name;
         var query=string.Join(" ",new[]{_search.Text,selectedCustomer}.Where(x=>!string.IsNullOrWhiteSpace(x)));
         var (from,to)=SelectedDateRange();
-        var docType=_type.SelectedIndex switch{1=>InvoiceDocumentType.Invoice,2=>InvoiceDocumentType.ProForma,3=>InvoiceDocumentType.Correction,_=>(InvoiceDocumentType?)null};
+        var docType=_type.SelectedIndex switch{1=>InvoiceDocumentType.Invoice,2=>InvoiceDocumentType.Proforma,3=>InvoiceDocumentType.Correction,_=>(InvoiceDocumentType?)null};
         var paymentStatus=_paid.IsChecked==true?InvoicePaymentStatus.Paid:(InvoicePaymentStatus?)null;
         var rows=await service.SearchAsync(new(string.IsNullOrWhiteSpace(query)?null:query,from,to,docType,paymentStatus,null,_archive.IsChecked==true,_archive.IsChecked==true,500));
         _rows=ApplySort(rows.ToList()).ToList();
@@ -162,7 +162,7 @@ public sealed class InvoiceRegisterWindow : Window
         }
         lines.Add($"Faktur: {_rows.Count(x=>x.DocumentType==InvoiceDocumentType.Invoice)}");
         lines.Add($"Korekt: {_rows.Count(x=>x.DocumentType==InvoiceDocumentType.Correction)}");
-        lines.Add($"Proform: {_rows.Count(x=>x.DocumentType==InvoiceDocumentType.ProForma)}");
+        lines.Add($"Proform: {_rows.Count(x=>x.DocumentType==InvoiceDocumentType.Proforma)}");
         var source=new TextBlock{Text=string.Join("\n",sourceLines),TextWrapping=TextWrapping.Wrap,Visibility=Visibility.Collapsed};
         var toggle=new Button{Content="Pokaż dokumenty źródłowe",HorizontalAlignment=HorizontalAlignment.Left};
         toggle.Click+=(_,_)=>{var hidden=source.Visibility!=Visibility.Visible;source.Visibility=hidden?Visibility.Visible:Visibility.Collapsed;toggle.Content=hidden?"Ukryj dokumenty źródłowe":"Pokaż dokumenty źródłowe";};
@@ -472,7 +472,7 @@ public sealed class InvoiceRegisterWindow : Window
         return b;
     }
     private static Border Separator()=>new(){Width=1,Height=28,Margin=new Thickness(4,3,4,3),Background=new SolidColorBrush(Microsoft.UI.Colors.LightGray)};
-    private static string Type(InvoiceDocumentType type)=>type==InvoiceDocumentType.ProForma?"Proforma":type==InvoiceDocumentType.Correction?"Korekta":"Faktura";
+    private static string Type(InvoiceDocumentType type)=>type==InvoiceDocumentType.Proforma?"Proforma":type==InvoiceDocumentType.Correction?"Korekta":"Faktura";
     private static string StatusText(InvoiceRegisterItem row)
     {
         if(row.IsArchived)return "Archiwum";

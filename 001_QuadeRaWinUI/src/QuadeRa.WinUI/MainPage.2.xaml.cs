@@ -343,7 +343,7 @@ public sealed partial class MainPage
     private static string PaymentAccountDisplay(PaymentAccount item)
     {
         var title = string.IsNullOrWhiteSpace(item.Label) ? PaymentAccountName(item.Type) : item.Label.Trim();
-        var details = item.Type switch { PaymentAccountType.Bank => item.Iban, PaymentAccountType.PhoneNumber => item.PhoneNumber, PaymentAccountType.PayPal => item.AccountEmail, _ => null };
+        var details = item.Type switch { PaymentAccountType.Bank => item.Iban, PaymentAccountType.Blik => item.PhoneNumber, PaymentAccountType.PayPal => item.AccountEmail, _ => null };
         return string.IsNullOrWhiteSpace(details) ? title : title + " · " + details;
     }
 }

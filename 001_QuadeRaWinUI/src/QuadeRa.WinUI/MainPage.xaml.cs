@@ -279,7 +279,7 @@ public sealed partial class MainPage : Page
         var method = PaymentMethodBox.SelectedItem as PaymentMethodOption;
         var requiredType = method?.Type switch
         {
-            PaymentMethodType.BankTransfer => PaymentAccountType.BankAccount,
+            PaymentMethodType.BankTransfer => PaymentAccountType.Bank,
             PaymentMethodType.Blik => PaymentAccountType.Blik,
             PaymentMethodType.PayPal => PaymentAccountType.PayPal,
             _ => (PaymentAccountType?)null

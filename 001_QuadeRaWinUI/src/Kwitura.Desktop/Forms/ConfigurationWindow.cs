@@ -60,7 +60,7 @@ public sealed partial class ConfigurationWindow : Window
             fields.Children.Add(label);
             if (type.SelectedItem is PaymentAccountType selected)
             {
-                if (selected == PaymentAccountType.BankTransfer)
+                if (selected == PaymentAccountType.Bank)
                 {
                     fields.Children.Add(iban);
                 }
@@ -87,7 +87,7 @@ public sealed partial class ConfigurationWindow : Window
         {
             var candidate = BuildPaymentAccountCandidate(
                 account,
-                type.SelectedItem is PaymentAccountType selectedType ? selectedType : PaymentAccountType.BankTransfer,
+                type.SelectedItem is PaymentAccountType selectedType ? selectedType : PaymentAccountType.Bank,
                 label.Text,
                 iban.Text,
                 phone.Text,

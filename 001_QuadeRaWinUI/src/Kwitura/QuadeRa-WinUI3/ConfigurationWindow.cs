@@ -109,10 +109,10 @@ public sealed partial class ConfigurationWindow : Window
             fields.Children.Clear();
             fields.Children.Add(type);
             fields.Children.Add(label);
-            var selected = type.SelectedItem as PaymentAccountType? ?? PaymentAccountType.Iban;
+            var selected = type.SelectedItem as PaymentAccountType? ?? PaymentAccountType.Bank;
             switch (selected)
             {
-                case PaymentAccountType.Iban: fields.Children.Add(iban); break;
+                case PaymentAccountType.Bank: fields.Children.Add(iban); break;
                 case PaymentAccountType.Blik: fields.Children.Add(phone); break;
                 case PaymentAccountType.PayPal: fields.Children.Add(email); break;
                 case PaymentAccountType.Other: fields.Children.Add(description); break;
@@ -128,7 +128,7 @@ public sealed partial class ConfigurationWindow : Window
         public void OnPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             ClearAccountFieldErrors(label, iban, phone, email, validation);
-            var selectedType = type.SelectedItem as PaymentAccountType? ?? PaymentAccountType.Iban;
+            var selectedType = type.SelectedItem as PaymentAccountType? ?? PaymentAccountType.Bank;
             var issue = PaymentAccountValidator.Validate(BuildPaymentAccountCandidate(account, selectedType, label.Text,
                 iban.Text, phone.Text, email.Text, currency.SelectedItem?.ToString(),
                 def.IsChecked ?? false, active.IsChecked ?? false)).FirstOrDefault();
@@ -236,12 +236,12 @@ public sealed partial class ConfigurationWindow : Window
         public void RenderFields()
         {
             fields.Children.Clear();
-            var selected = type.SelectedItem as PaymentAccountType? ?? PaymentAccountType.Iban;
+            var selected = type.SelectedItem as PaymentAccountType? ?? PaymentAccountType.Bank;
             fields.Children.Add(type);
             fields.Children.Add(name);
             switch (selected)
             {
-                case PaymentAccountType.Iban:
+                case PaymentAccountType.Bank:
                     fields.Children.Add(country);
                     fields.Children.Add(number);
                     break;

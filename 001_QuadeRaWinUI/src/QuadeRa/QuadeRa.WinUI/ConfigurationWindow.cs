@@ -87,7 +87,7 @@ public sealed partial class ConfigurationWindow : Window
     {
         using var scope = _scopeFactory.CreateScope();
         var country = _country.SelectedItem as CountryOption ?? CountryCatalog.All[0];
-        _company.Name = _name.Text.Trim(); _company.Address = Empty(_address.Text); _company.City = Empty(_city.Text); _company.PostalCode = Empty(_postal.Text); _company.CountryCode = country.Code; _company.Phone = Empty(_phone.Text); _company.Email = Empty(_email.Text); _company.Website = Empty(_www.Text); _company.TaxIdentifier = Empty(_tax.Text); _company.RegistrationNumber = Empty(_reg.Text); _company.VatStatus = _vat.SelectedItem is ComboBoxItem vat && vat.Tag is VatStatus status ? status : VatStatus.NotVatPayer;
+        _company.Name = _name.Text.Trim(); _company.Address = Empty(_address.Text); _company.City = Empty(_city.Text); _company.PostalCode = Empty(_postal.Text); _company.CountryCode = country.Code; _company.Phone = Empty(_phone.Text); _company.Email = Empty(_email.Text); _company.Website = Empty(_www.Text); _company.TaxIdentifier = Empty(_tax.Text); _company.RegistrationNumber = Empty(_reg.Text); _company.VatStatus = _vat.SelectedItem is ComboBoxItem vat && vat.Tag is VatStatus status ? status : VatStatus.NotRegistered;
         _company.LogoWidth = (int)Math.Round(_logoWidth.Value); _company.LogoAlignment = SelectedLogoAlignment();
         await scope.ServiceProvider.GetRequiredService<IConfigurationService>().SaveCompanyProfileAsync(_company);
         Saved("Zapisano");
@@ -130,7 +130,7 @@ public sealed partial class ConfigurationWindow : Window
 
     private UIElement SequenceEditor(string title, InvoiceSequence seq)
     {
-        var mode = Combo("Tryb", ModeItem("Ciągła", InvoiceSequenceMode.Continuous), ModeItem("Roczna", InvoiceSequenceMode.Yearly), ModeItem("Miesięczna", InvoiceSequenceMode.Monthly));
+        var mode = Combo("Tryb", ModeItem("Ciągła", InvoiceSequenceMode.Continuous), ModeItem("Roczna", InvoiceSequenceMode.YearAndNumber), ModeItem("Miesięczna", InvoiceSequenceMode.Monthly));
         mode.SelectedItem = mode.Items.Cast<ComboBoxItem>().First(x => Equals(x.Tag, seq.Mode));
         var prefix = Box("Prefix");
         prefix.Text = seq.Prefix;

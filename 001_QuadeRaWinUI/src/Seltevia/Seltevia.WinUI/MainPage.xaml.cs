@@ -120,7 +120,7 @@ public sealed partial class MainPage : Page
     private async Task AddCustomerAsync()
     {
         ClearInvoiceValidationState();
-        if (_invoice.Status == InvoiceStatus.Printed)
+        if (_invoice.Status == InvoiceStatus.Issued)
         {
             await NewInvoiceAsync();
             ShowStatus("Rozpoczęto nową fakturę roboczą. Dodaj odbiorcę do nowego szkicu.");
@@ -228,7 +228,7 @@ public sealed partial class MainPage : Page
 
     private void SyncUiToInvoice()
     {
-        _invoice.DocumentType = DocumentTypeBox.SelectedIndex switch { 1 => InvoiceDocumentType.Invoice, 2 => InvoiceDocumentType.Correction, _ => InvoiceDocumentType.Order };
+        _invoice.DocumentType = DocumentTypeBox.SelectedIndex switch { 1 => InvoiceDocumentType.Invoice, 2 => InvoiceDocumentType.Correction, _ => InvoiceDocumentType.Proforma };
         _invoice.InvoiceNumber = EnsureInternalInvoiceNumber(InvoiceNumberBox.Text, _invoice.InvoiceNumber);
         _invoice.IssueDate = DateOnly.FromDateTime(IssueDatePicker.Date?.DateTime ?? DateTime.Today);
         _invoice.ServiceDate = _invoice.IssueDate;

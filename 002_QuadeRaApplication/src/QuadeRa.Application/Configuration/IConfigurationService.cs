@@ -5,7 +5,7 @@ namespace QuadeRa.Application.Configuration;
 
 public interface IConfigurationService
 {
-    Task<CompanyProfile> GetCompanyProfileAsync(CancellationToken cancellationToken = default);
+    Task<CompanyProfile?> GetCompanyProfileAsync(CancellationToken cancellationToken = default);
 
     Task SaveCompanyProfileAsync(CompanyProfile profile, CancellationToken cancellationToken = default);
 

@@ -23,7 +23,7 @@ public static class PaymentAccountValidator
 
         switch (account.Type)
         {
-            case PaymentAccountType.BankAccount:
+            case PaymentAccountType.Bank:
                 if (!IsValidIbanOrNrb(account.Iban))
                 {
                     issues.Add(new PaymentAccountValidationIssue(nameof(PaymentAccount.Iban), "Podaj poprawny numer IBAN / rachunku bankowego."));
@@ -39,7 +39,7 @@ public static class PaymentAccountValidator
                     issues.Add(new PaymentAccountValidationIssue(nameof(PaymentAccount.Iban), "BLIK nie może używać pola rachunku bankowego."));
                 }
                 break;
-            case PaymentAccountType.Paypal:
+            case PaymentAccountType.PayPal:
                 if (string.IsNullOrWhiteSpace(account.AccountEmail)
                     || !CustomerValidator.IsValidOptionalEmail(account.AccountEmail))
                 {
@@ -60,7 +60,7 @@ public static class PaymentAccountValidator
     {
         account.Label = account.Label.Trim();
         account.CurrencyCode = string.IsNullOrWhiteSpace(account.CurrencyCode) ? "PLN" : account.CurrencyCode.Trim().ToUpperInvariant();
-        if (account.Type == PaymentAccountType.BankAccount)
+        if (account.Type == PaymentAccountType.Bank)
         {
             account.Iban = NormalizeIbanOrNrb(account.Iban);
             account.NormalizedIban = account.Iban;
@@ -78,7 +78,7 @@ public static class PaymentAccountValidator
             return;
         }
 
-        if (account.Type == PaymentAccountType.Paypal)
+        if (account.Type == PaymentAccountType.PayPal)
         {
             account.AccountEmail = account.AccountEmail?.Trim();
             account.Iban = null;

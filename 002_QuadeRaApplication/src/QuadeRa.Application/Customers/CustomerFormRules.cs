@@ -15,7 +15,7 @@ public static class CustomerEditorRuleProvider
     {
         var country = (countryCode ?? "PL").Trim().ToUpperInvariant();
 
-        if (type == CustomerType.Person)
+        if (type == CustomerType.PrivatePerson)
         {
             return new CustomerEditorRules(
                 ShowGusLookup: false,

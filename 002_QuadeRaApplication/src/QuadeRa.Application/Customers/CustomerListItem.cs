@@ -7,9 +7,9 @@ public sealed record CustomerListItem(
     CustomerType Type,
     string Name,
     string CountryCode,
-    string TaxIdentifier,
-    string RegistrationNumber,
-    string City,
-    string Email,
+    string? TaxIdentifier,
+    string? RegistrationNumber,
+    string? City,
+    string? Email,
     bool IsActive,
     DateTimeOffset? LastUsedAt);

@@ -28,7 +28,7 @@ public static class CustomerValidator
         if (!IsValidOptionalEmail(customer.Email))
             issues.Add(new CustomerValidationIssue("Email", "Podaj poprawny adres e-mail lub pozostaw pole puste."));
 
-        if (customer.Type == CustomerType.Business &&
+        if (customer.Type == CustomerType.Company &&
             string.Equals(customer.CountryCode, "PL", StringComparison.OrdinalIgnoreCase) &&
             !string.IsNullOrWhiteSpace(customer.TaxIdentifier) &&
             !PolishNipValidator.IsValid(PolishNipValidator.Normalize(customer.TaxIdentifier)))

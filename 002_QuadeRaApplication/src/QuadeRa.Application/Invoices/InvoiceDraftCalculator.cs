@@ -17,7 +17,7 @@ public static class InvoiceDraftCalculator
         => methodType switch
         {
             PaymentMethodType.BankTransfer => PaymentAccountType.Bank,
-            PaymentMethodType.BLIK => PaymentAccountType.BlikPhone,
+            PaymentMethodType.Blik => PaymentAccountType.Blik,
             PaymentMethodType.Card => PaymentAccountType.CardTerminal,
             _ => null
         };

@@ -2,8 +2,6 @@ using QuadeRa.Domain.Enums;
 
 namespace QuadeRa.Application.Invoices;
 
-public enum PrintResultStatus { Printed, Cancelled, Failed }
-
 public sealed record InvoiceDraftDefaults(string NumberPreview, DateOnly IssueDate, DateOnly ServiceDate, DateOnly PaymentDueDate, string CurrencyCode, LanguageMode Language, Guid? PaymentMethodId, Guid? PaymentAccountId, InvoicePaymentStatus PaymentStatus);
 public sealed record InvoicePdfResult(string FilePath, string FileName);
 public sealed record PrintResult(PrintResultStatus Status, string? PdfPath = null, string? ErrorMessage = null)

@@ -5,7 +5,7 @@ namespace QuadeRa.Application.Invoices;
 public sealed record InvoiceRegisterItem(
     Guid Id,
     string InvoiceNumber,
-    string CustomerName,
+    string? CustomerName,
     InvoiceDocumentType DocumentType,
     DateOnly IssueDate,
     DateOnly? PaymentDueDate,

@@ -25,7 +25,7 @@ public static class InvoiceSaveValidator
         if (string.IsNullOrWhiteSpace(invoice.CurrencyCode))
             errors.Add(Error("Currency", "Waluta jest wymagana."));
 
-        if (invoice.DocumentType is not (InvoiceDocumentType.Invoice or InvoiceDocumentType.CreditNote or InvoiceDocumentType.DebitNote))
+        if (invoice.DocumentType is not (InvoiceDocumentType.Invoice or InvoiceDocumentType.Proforma or InvoiceDocumentType.Correction))
             errors.Add(Error("DocumentType", "Wybierz typ dokumentu."));
 
         if (!invoice.PaymentMethodId.HasValue)

@@ -6,7 +6,7 @@ public sealed record InvoiceDraftListItem(
     Guid Id,
     string InvoiceNumber,
     DateOnly IssueDate,
-    string CustomerName,
+    string? CustomerName,
     decimal Total,
     string CurrencyCode,
     InvoiceStatus Status);

@@ -7,8 +7,8 @@ public sealed record CustomerPaymentListItem(
     DateOnly Date,
     Guid CustomerId,
     string CustomerName,
-    string ProjectOrService,
-    string PaymentMethodName,
+    string? ProjectOrService,
+    string? PaymentMethodName,
     decimal Amount,
     string CurrencyCode,
     decimal SettledAmount,
@@ -19,8 +19,8 @@ public sealed record CustomerPaymentListItem(
 public sealed record AvailableCustomerPayment(
     Guid Id,
     DateOnly Date,
-    string ProjectOrService,
-    string PaymentMethodName,
+    string? ProjectOrService,
+    string? PaymentMethodName,
     decimal Amount,
     string CurrencyCode,
     decimal AvailableAmount);

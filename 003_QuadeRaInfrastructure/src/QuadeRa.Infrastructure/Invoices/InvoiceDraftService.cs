@@ -38,7 +38,7 @@ public sealed class InvoiceDraftService(InvoiceDbContext dbContext, IConfigurati
             PaymentAccountId = defaults.PaymentAccountId,
             PaymentStatus = defaults.PaymentStatus,
             Status = InvoiceStatus.Draft,
-            DocumentType = InvoiceDocumentType.Sale
+            DocumentType = InvoiceDocumentType.Invoice
         };
         await ApplySellerSnapshotAsync(invoice, cancellationToken);
         return invoice;
@@ -121,7 +121,7 @@ public sealed class InvoiceDraftService(InvoiceDbContext dbContext, IConfigurati
         if (method is null) return null;
         var type = method.Type switch
         {
-            PaymentMethodType.BankTransfer => PaymentAccountType.BankAccount,
+            PaymentMethodType.BankTransfer => PaymentAccountType.Bank,
             PaymentMethodType.Blik => PaymentAccountType.Blik,
             PaymentMethodType.PayPal => PaymentAccountType.PayPal,
             _ => (PaymentAccountType?)null
@@ -136,7 +136,7 @@ public sealed class InvoiceDraftService(InvoiceDbContext dbContext, IConfigurati
 
     private static string PaymentAccountSummary(PaymentAccount account) => account.Type switch
     {
-        PaymentAccountType.BankAccount => $"{(account.BankName ?? account.Label)} · {account.CurrencyCode} · {ShortIban(account.Iban)}",
+        PaymentAccountType.Bank => $"{(account.BankName ?? account.Label)} · {account.CurrencyCode} · {ShortIban(account.Iban)}",
         PaymentAccountType.Blik => "BLIK · " + (account.PhoneNumber ?? account.Label),
         PaymentAccountType.PayPal => "PayPal · " + (account.AccountEmail ?? account.Label),
         _ => account.Label

@@ -89,7 +89,7 @@ public sealed class InvoiceIssueService : IInvoiceIssueService
         var sequence = await _configurationService.GetInvoiceSequenceAsync(invoice.DocumentType, cancellationToken);
         var issueDate = invoice.IssueDate == default ? DateOnly.FromDateTime(DateTime.Today) : invoice.IssueDate;
         sequence.Year = issueDate.Year;
-        sequence.Month = sequence.Mode == InvoiceSequenceMode.PerDocumentTypeMonth ? issueDate.Month : sequence.Month;
+        sequence.Month = sequence.Mode == InvoiceSequenceMode.Monthly ? issueDate.Month : sequence.Month;
 
         while (true)
         {
@@ -128,7 +128,7 @@ public sealed class InvoiceIssueService : IInvoiceIssueService
             invoice.UpdatedAt = invoice.IssuedAt.Value;
         }
         var allocations = await _dbContext.PaymentAllocations
-            .Where(x => x.InvoiceId == invoice.Id && x.State == PaymentAllocationState.Reserved)
+            .Where(x => x.InvoiceId == invoice.Id && x.State == PaymentAllocationState.Draft)
             .ToListAsync(cancellationToken);
         foreach (var allocation in allocations)
         {
@@ -160,7 +160,7 @@ public sealed class InvoiceIssueService : IInvoiceIssueService
             : account.Label.Trim();
         var value = account.Type switch
         {
-            PaymentAccountType.Transfer => account.Iban,
+            PaymentAccountType.Bank => account.Iban,
             PaymentAccountType.Blik => account.PhoneNumber,
             PaymentAccountType.PayPal => account.AccountEmail,
             _ => null
@@ -173,7 +173,7 @@ public sealed class InvoiceIssueService : IInvoiceIssueService
 
     private static string PaymentMethodName(PaymentMethodType type) => type switch
     {
-        PaymentMethodType.Transfer => "Przelew",
+        PaymentMethodType.BankTransfer => "Przelew",
         PaymentMethodType.Cash => "Gotówka",
         PaymentMethodType.Card => "Karta",
         PaymentMethodType.Blik => "BLIK",
@@ -183,7 +183,7 @@ public sealed class InvoiceIssueService : IInvoiceIssueService
 
     private static string PaymentAccountTypeName(PaymentAccountType type) => type switch
     {
-        PaymentAccountType.Transfer => "Rachunek bankowy",
+        PaymentAccountType.Bank => "Rachunek bankowy",
         PaymentAccountType.Blik => "BLIK",
         PaymentAccountType.PayPal => "PayPal",
         _ => "Rachunek"

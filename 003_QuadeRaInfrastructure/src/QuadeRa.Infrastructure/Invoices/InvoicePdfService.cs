@@ -62,7 +62,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
         var accent = NormalizeAccent(await configuration.GetSettingAsync("InvoiceAccentColor", cancellationToken));
         var today = DateOnly.FromDateTime(DateTime.Today);
         var invoice = new Invoice {
-            Id = Guid.NewGuid(), DocumentType = InvoiceDocumentType.Sale, InvoiceNumber = "Inv 2026/230", IssueDate = today, ServiceDate = today, PaymentDueDate = today.AddDays(7), CurrencyCode = "PLN", Status = InvoiceStatus.Issued,
+            Id = Guid.NewGuid(), DocumentType = InvoiceDocumentType.Invoice, InvoiceNumber = "Inv 2026/230", IssueDate = today, ServiceDate = today, PaymentDueDate = today.AddDays(7), CurrencyCode = "PLN", Status = InvoiceStatus.Issued,
             SellerSnapshot = new SellerSnapshot { Name = company?.Name ?? "Firma Demo Sp. z o.o.", Address = company?.Address ?? "ul. Testowa 1", PostalCode = company?.PostalCode ?? "15-001", City = company?.City ?? "Białystok", TaxIdentifier = company?.TaxIdentifier ?? "5420000000" },
             CustomerSnapshot = new CustomerSnapshot { Name = "Przykładowy klient Sp. z o.o.", Address = "ul. Przykładowa 10", PostalCode = "15-001", City = "Białystok", TaxIdentifier = "5421111111" },
             PaymentMethodSnapshot = "Przelew", PaymentAccountSnapshot = "PL00 0000 0000 0000 0000 0000 0000",

@@ -60,8 +60,8 @@ public sealed class InvoiceRegisterService(InvoiceDbContext dbContext) : IInvoic
         return impacts;
     }
 
-    public Task<Invoice> GetAsync(Guid invoiceId, CancellationToken cancellationToken = default) =>
-        dbContext.Invoices.Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == invoiceId, cancellationToken)!;
+    public Task<Invoice?> GetAsync(Guid invoiceId, CancellationToken cancellationToken = default) =>
+        dbContext.Invoices.Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == invoiceId, cancellationToken);
 
     public async Task MarkPaymentStatusAsync(Guid invoiceId, InvoicePaymentStatus status, CancellationToken cancellationToken = default)
     {

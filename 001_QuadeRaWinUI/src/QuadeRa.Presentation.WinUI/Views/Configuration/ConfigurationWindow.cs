@@ -18,7 +18,7 @@ public sealed partial class ConfigurationWindow : Window
 {
     private ListViewItem CreateAccountItem(PaymentAccount account)
     {
-        var icon = new SymbolIcon { Symbol = account.Type == PaymentAccountType.BankAccount ? global::Microsoft.UI.Xaml.Controls.Symbol.Library : account.Type == PaymentAccountType.BlikPhone ? global::Microsoft.UI.Xaml.Controls.Symbol.Phone : account.Type == PaymentAccountType.Paypal ? global::Microsoft.UI.Xaml.Controls.Symbol.Mail : global::Microsoft.UI.Xaml.Controls.Symbol.ContactInfo };
+        var icon = new SymbolIcon { Symbol = account.Type == PaymentAccountType.Bank ? global::Microsoft.UI.Xaml.Controls.Symbol.Library : account.Type == PaymentAccountType.Blik ? global::Microsoft.UI.Xaml.Controls.Symbol.Phone : account.Type == PaymentAccountType.PayPal ? global::Microsoft.UI.Xaml.Controls.Symbol.Mail : global::Microsoft.UI.Xaml.Controls.Symbol.ContactInfo };
         var title = new TextBlock { Text = string.IsNullOrWhiteSpace(account.Label) ? "(bez nazwy)" : account.Label, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
         var detail = new TextBlock { Text = PaymentAccountTypeName(account.Type) + " · " + AccountData(account), Opacity = .72, TextTrimming = TextTrimming.CharacterEllipsis };
         var flags = new TextBlock { Text = (account.CurrencyCode ?? "PLN") + " · " + (account.IsDefault ? "Domyślny" : "Nie domyślny") + " · " + (account.IsActive ? "Aktywny" : "Nieaktywny"), Opacity = .62, FontSize = 12 };
@@ -54,7 +54,7 @@ public sealed partial class ConfigurationWindow : Window
 
     private async Task AddAccountAsync()
     {
-        var account = new PaymentAccount { Id = Guid.NewGuid(), Type = PaymentAccountType.BankAccount, CurrencyCode = "PLN", IsActive = true };
+        var account = new PaymentAccount { Id = Guid.NewGuid(), Type = PaymentAccountType.Bank, CurrencyCode = "PLN", IsActive = true };
         _selectedAccountId = account.Id;
         ShowAccountEditor(account, isNew: true);
     }
@@ -92,11 +92,11 @@ public sealed partial class ConfigurationWindow : Window
         void Render()
         {
             number.Header = (country.SelectedItem as string) == "Polska" ? "Numer rachunku (NRB / IBAN) *" : "IBAN *";
-            var isBlik = (PaymentAccountType)type.SelectedItem! == PaymentAccountType.BlikPhone;
+            var isBlik = (PaymentAccountType)type.SelectedItem! == PaymentAccountType.Blik;
             fields.Children.Clear();
             fields.Children.Add(type); fields.Children.Add(name);
             if (isBlik) fields.Children.Add(phone);
-            else { fields.Children.Add(country); fields.Children.Add((PaymentAccountType)type.SelectedItem! == PaymentAccountType.Paypal ? email : number); }
+            else { fields.Children.Add(country); fields.Children.Add((PaymentAccountType)type.SelectedItem! == PaymentAccountType.PayPal ? email : number); }
             fields.Children.Add(currency); fields.Children.Add(isDefault); fields.Children.Add(isActive); fields.Children.Add(error);
         }
     }

@@ -51,10 +51,10 @@ public sealed class ConfigurationService : IConfigurationService
         var existingTypes = await _dbContext.PaymentMethods.Select(x => x.Type).ToListAsync(cancellationToken);
         var defaultTypes = new[]
         {
-            PaymentMethodType.Przelew,
-            PaymentMethodType.Gotowka,
+            PaymentMethodType.BankTransfer,
+            PaymentMethodType.Cash,
             PaymentMethodType.Blik,
-            PaymentMethodType.Karta,
+            PaymentMethodType.Card,
             PaymentMethodType.Zaliczka,
             PaymentMethodType.PaymentLink
         };
@@ -72,7 +72,7 @@ public sealed class ConfigurationService : IConfigurationService
             {
                 Type = type,
                 IsActive = true,
-                IsDefault = type == PaymentMethodType.Przelew,
+                IsDefault = type == PaymentMethodType.BankTransfer,
                 SortOrder = order
             });
         }

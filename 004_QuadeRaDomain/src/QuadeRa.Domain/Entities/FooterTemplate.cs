@@ -1,0 +1,7 @@
+using QuadeRa.Domain.Common;
+
+namespace QuadeRa.Domain.Entities;
+
+public sealed class FooterTemplate : Entity
+{
+}

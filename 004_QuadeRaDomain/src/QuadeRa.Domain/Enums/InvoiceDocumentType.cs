@@ -1,0 +1,8 @@
+namespace QuadeRa.Domain.Enums;
+
+public enum InvoiceDocumentType
+{
+    Invoice,
+    Proforma,
+    Correction
+}

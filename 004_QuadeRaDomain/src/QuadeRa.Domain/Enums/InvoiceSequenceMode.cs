@@ -1,0 +1,8 @@
+namespace QuadeRa.Domain.Enums;
+
+public enum InvoiceSequenceMode
+{
+    Continuous,
+    YearAndNumber,
+    Monthly
+}

@@ -1,0 +1,8 @@
+namespace QuadeRa.Domain.Enums;
+
+public enum LogoAlignment
+{
+    Left,
+    Center,
+    Right
+}

@@ -1,0 +1,10 @@
+namespace QuadeRa.Domain.Enums;
+
+public enum PaymentAccountType
+{
+    Bank,
+    Blik,
+    PayPal,
+    CardTerminal,
+    Other
+}

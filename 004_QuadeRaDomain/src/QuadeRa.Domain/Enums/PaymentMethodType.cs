@@ -1,0 +1,12 @@
+namespace QuadeRa.Domain.Enums;
+
+public enum PaymentMethodType
+{
+    BankTransfer,
+    Cash,
+    Blik,
+    Card,
+    Zaliczka,
+    PaymentLink,
+    PayPal
+}

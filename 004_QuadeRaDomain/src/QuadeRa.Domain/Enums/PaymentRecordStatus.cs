@@ -1,0 +1,8 @@
+namespace QuadeRa.Domain.Enums;
+
+public enum PaymentRecordStatus
+{
+    Nierozliczona,
+    Częściowo,
+    Rozliczona
+}

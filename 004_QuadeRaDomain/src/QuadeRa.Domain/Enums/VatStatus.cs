@@ -1,0 +1,7 @@
+namespace QuadeRa.Domain.Enums;
+
+public enum VatStatus
+{
+    NotRegistered,
+    Registered
+}
