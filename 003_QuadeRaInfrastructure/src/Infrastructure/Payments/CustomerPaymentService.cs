@@ -64,10 +64,10 @@ public sealed class CustomerPaymentService : ICustomerPaymentService
 
     public async Task<IReadOnlyList<AvailableCustomerPayment>> GetAvailablePaymentsForCustomerAsync(Guid customerId, string currencyCode, Guid? excludeInvoiceId = null, CancellationToken cancellationToken = default)
     {
-        var rows = await _db.CustomerPayments.AsNoTracking().Where(x => x.CustomerId == customerId && x.CurrencyCode == currencyCode).ToListAsync(cancellationToken);
+        var rows = await _db.CustomerPayments.AsNoTracking().Where(x => x.CustomerId == customerId && x.CurrencyCode == currencyCode && x.CancelledAtUtc == null).ToListAsync(cancellationToken);
         var methods = await _db.PaymentMethods.AsNoTracking().ToDictionaryAsync(x => x.Id, cancellationToken);
         var result = new List<AvailableCustomerPayment>();
-        foreach (var p in rows)
+        foreach (var p in rows.OrderByDescending(x => x.Date).ThenByDescending(x => x.CreatedAt).ThenByDescending(x => x.Id))
         {
             var available = await GetAvailableAmountAsync(p.Id, excludeInvoiceId, cancellationToken);
             if (available <= 0) continue;
@@ -76,7 +76,7 @@ public sealed class CustomerPaymentService : ICustomerPaymentService
                 p.PaymentMethodId is not null && methods.TryGetValue(p.PaymentMethodId.Value, out var m) ? m.Type.ToString() : null,
                 p.Amount, p.CurrencyCode, available));
         }
-        return result.OrderBy(x => x.Date).ToList();
+        return result;
     }
 
     public async Task<PaymentAllocation> AllocatePaymentToDraftAsync(Guid invoiceId, Guid customerPaymentId, decimal? requestedAmount = null, CancellationToken cancellationToken = default)
@@ -127,7 +127,7 @@ public sealed class CustomerPaymentService : ICustomerPaymentService
     {
         var invoice = await _db.Invoices.AsNoTracking().Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == invoiceId, cancellationToken)
             ?? throw new InvalidOperationException("Nie znaleziono faktury.");
-        var applied = (await _db.PaymentAllocations.AsNoTracking().Where(x => x.InvoiceId == invoiceId).Select(x => x.AppliedAmount).ToListAsync(cancellationToken)).Sum();
+        var applied = (await _db.PaymentAllocations.AsNoTracking().Where(x => x.InvoiceId == invoiceId && _db.CustomerPayments.Any(p => p.Id == x.CustomerPaymentId && p.CancelledAtUtc == null)).Select(x => x.AppliedAmount).ToListAsync(cancellationToken)).Sum();
         return new InvoicePaymentSummary(invoice.Total, applied, Math.Max(0m, invoice.Total - applied), invoice.CurrencyCode);
     }
 
