@@ -1,11 +1,13 @@
 using QuadeRa.Application.Abstractions;
 using QuadeRa.Application.Backup;
+using QuadeRa.Application.CompanyLookup;
 using QuadeRa.Application.Configuration;
 using QuadeRa.Application.Customers;
 using QuadeRa.Application.Invoices;
 using QuadeRa.Application.Payments;
 using QuadeRa.Application.Products;
 using QuadeRa.Infrastructure.Backup;
+using QuadeRa.Infrastructure.CompanyLookup;
 using QuadeRa.Infrastructure.Configuration;
 using QuadeRa.Infrastructure.Customers;
 using QuadeRa.Infrastructure.Invoices;
@@ -37,6 +39,10 @@ public static class DependencyInjection
         services.AddScoped<IInvoicePdfService, InvoicePdfService>();
         services.AddScoped<ICustomerPaymentService, CustomerPaymentService>();
         services.AddScoped<IBackupService, BackupService>();
+        services.AddSingleton<ICompanyLookupProvider>(_ => new MfWhiteListLookupProvider());
+        services.AddSingleton<ICompanyLookupService, CompanyLookupService>();
+        services.AddScoped<IGusCredentialStore, GusCredentialStore>();
+        services.AddScoped<ILogoStorageService, LogoStorageService>();
         return services;
     }
 }
