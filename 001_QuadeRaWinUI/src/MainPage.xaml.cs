@@ -1,9 +1,4 @@
 using QuadeRa.Application.Invoices;
-using QuadeRa.Application.Invoices.Contracts;
-using QuadeRa.Application.Products.Contracts;
-using QuadeRa.Application.Logging;
-using QuadeRa.Domain.Invoices;
-using QuadeRa.Domain.Products;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml.Controls;
 using System.Text.Json;

@@ -8,7 +8,6 @@ using QuadeRa.Application.Abstractions;
 using QuadeRa.Application.Configuration;
 using QuadeRa.Domain.Entities;
 using QuadeRa.Domain.Enums;
-using QuadeRa.Infrastructure.Branding;
 
 namespace RenveDex;
 public sealed partial class ConfigurationWindow : Window

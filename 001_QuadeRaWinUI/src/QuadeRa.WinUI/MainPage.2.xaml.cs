@@ -5,7 +5,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using QuadeRa.Application.Common;
 using QuadeRa.Application.Configuration;
 using QuadeRa.Application.Customers;
 using QuadeRa.Application.Invoices;

@@ -1,13 +1,8 @@
-using QuadeRa.Application.Backups;
-using QuadeRa.Application.Catalog;
 using QuadeRa.Application.Customers;
 using QuadeRa.Application.Invoices;
-using QuadeRa.Application.Issuers;
-using QuadeRa.Application.Localization;
 using QuadeRa.Application.Payments;
 using QuadeRa.Domain.Entities;
 using QuadeRa.Domain.Enums;
-using QuadeRa.Domain.Validation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

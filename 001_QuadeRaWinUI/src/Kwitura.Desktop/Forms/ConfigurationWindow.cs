@@ -1,7 +1,4 @@
 using QuadeRa.Application.Configuration;
-using QuadeRa.Application.InvoiceNumbering;
-using QuadeRa.Application.Services;
-using QuadeRa.Application.Updates;
 using QuadeRa.Domain.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI;
@@ -11,7 +8,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.Graphics.Printing.PrintSupport;
 using Windows.UI.Text;
 using Windows.System;
 using System.Linq;

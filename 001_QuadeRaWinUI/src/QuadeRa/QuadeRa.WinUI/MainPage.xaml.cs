@@ -1,12 +1,9 @@
 using System.Diagnostics;
 using QuadeRa.Application.Customers;
-using QuadeRa.Application.Optimalization;
 using QuadeRa.Application.Configuration;
 using QuadeRa.Application.Invoices;
 using QuadeRa.Domain.Entities;
-using QuadeRa.Application.TaxRates;
 using QuadeRa.Domain.Enums;
-using RenveDex.Dialogs;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI;
 using Microsoft.UI.Text;

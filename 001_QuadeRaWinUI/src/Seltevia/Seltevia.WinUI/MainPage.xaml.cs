@@ -1,14 +1,8 @@
-using QuadeRa.Application.Catalogs;
 using QuadeRa.Application.Configuration;
 using QuadeRa.Application.Customers;
-using QuadeRa.Application.Gus;
 using QuadeRa.Application.Invoices;
 using QuadeRa.Application.Payments;
-using QuadeRa.Application.Pdf;
-using QuadeRa.Application.Printing;
 using QuadeRa.Application.Products;
-using QuadeRa.Application.Settings;
-using QuadeRa.Domain.Checksums;
 using QuadeRa.Domain.Entities;
 using QuadeRa.Domain.Enums;
 using QuadeRa.Infrastructure.Persistence;

@@ -16,7 +16,6 @@ using QuadeRa.Domain.Enums;
 using QuadeRa.Infrastructure.Persistence;
 using WinRT.Interop;
 using QuadeRa.Application.Products;
-using QuadeRa.Application.Context;
 using QuadeRa.Domain.Entities;
 using QuadeRa.Application.Configuration;
 using System.Text.Json;
