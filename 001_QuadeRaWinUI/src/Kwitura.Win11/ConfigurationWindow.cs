@@ -122,34 +122,6 @@ public sealed partial class ConfigurationWindow : Window
         if (_loaded) ShowSection(target);
     }
 
-    private async Task LoadAsync()
-    {
-        await using var scope = _scopeFactory.CreateAsyncScope();
-        var s = scope.ServiceProvider.GetRequiredService<IAppSettingsService>();
-        var brand = scope.ServiceProvider.GetRequiredService<IBrandService>();
-        _company = await brand.GetCompanyAsync();
-        _invoiceSeq = await s.GetNumberingAsync("FV"); _proformaSeq = await s.GetNumberingAsync("PRO");
-        _methods = (await s.GetPaymentMethodsAsync()).ToList(); _accounts = (await s.GetPaymentAccountsAsync()).ToList();
-        _settingsCurrency.SelectedItem = SelectText(_settingsCurrency, await s.GetSettingAsync("invoice.defaults.currency", "PLN") ?? "PLN");
-        _settingsDueDays.Value = int.TryParse(await s.GetSettingAsync("invoice.defaults.paymentTermsDays", "7"), out var days) ? days : 0;
-        _settingsAskClose.IsChecked = await s.GetSettingAsync("ui.askBeforeCloseOnUnsavedInvoice", "true") == "true";
-        _name.Text = _company.Name; _address.Text = _company.Address; _city.Text = _company.City; _postal.Text = _company.PostalCode;
-        _phone.Text = _company.Phone; _email.Text = _company.Email; _www.Text = _company.Website; _tax.Text = _company.TaxId; _reg.Text = _company.RegistrationNumber;
-        _country.SelectedItem = SelectText(_country, CountryCatalog.NameFor(_company.CountryCode));
-        _vat.SelectedItem = SelectText(_vat, _company.VatStatus == VatStatus.Registered ? "Zarejestrowany do VAT" : "Niezarejestrowany do VAT");
-        _gusStatus.Text = "Status: " + (string.IsNullOrWhiteSpace(await s.GetSettingAsync("gus.apiKey")) ? "Nie skonfigurowano" : "Skonfigurowano");
-        _appearanceFooterText.Text = await s.GetSettingAsync("invoice.footer.text", "Faktura wygenerowana w aplikacji Kwitura.") ?? "";
-        _appearanceFooter.IsChecked = await s.GetSettingAsync("invoice.footer.visible", "true") == "true";
-        _appearanceAccent.Text = await s.GetSettingAsync("invoice.appearance.accent", "#0078D4") ?? "#0078D4";
-        _appearanceLanguage.SelectedItem = SelectText(_appearanceLanguage, (await s.GetSettingAsync("invoice.appearance.language", "pl") ?? "pl") == "en" ? "Angielski" : "Polski");
-        var latest = await s.GetLatestBackupInfoAsync(); _backupLast.Text = "Ostatnia kopia: " + (latest?.LastModified.LocalDateTime.ToString("g") ?? "brak"); _backupLocation.Text = "Lokalizacja: " + await s.GetSettingAsync("backup.location", Path.Combine(AppSettingsService.DataDirectoryForRuntime, "Backups"));
-        _backupAuto.IsChecked = await s.GetSettingAsync("backup.automatic", "true") == "true";
-        ApplyLogoPreviewSettings();
-        UpdateCountryLabels();
-        RefreshMethods(); RefreshNumbering(); RefreshAccounts();
-        _loaded = true; ShowSection(_nav.SelectedItem is NavigationViewItem i ? i.Tag?.ToString() ?? "Ogólne" : "Ogólne");
-    }
-
     private void ShowSection(string section)
     {
         if (section == _currentSection && _sectionHost.Content is not null) return;

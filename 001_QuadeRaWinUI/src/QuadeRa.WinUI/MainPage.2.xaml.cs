@@ -296,12 +296,6 @@ public sealed partial class MainPage
         catch (Exception exception) { WinUiRuntimeErrorLogger.Log(exception, action); await ShowMessageAsync("Błąd", "Wystąpił błąd aplikacji. Szczegóły zapisano w logu WinUI-runtime-errors.log."); }
     }
 
-    private async Task ShowMessageAsync(string title, string message)
-    {
-        var dialog = new ContentDialog { XamlRoot = Content.XamlRoot, Style = (Style)Application.Current.Resources["ClassicDialogStyle"], Title = title, Content = AppTheme.Text(message), CloseButtonText = "OK" };
-        await dialog.ShowAsync();
-    }
-
     private void ShowStatus(string message)
     {
         StatusBar.Title = message;
