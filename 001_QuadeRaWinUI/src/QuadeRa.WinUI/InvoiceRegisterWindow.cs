@@ -540,3 +540,8 @@ public sealed class InvoiceRegisterWindow : Window
         public override string ToString()=>Name;
     }
 }
+internal static class InvoiceRegisterSortExtensions
+{
+    public static IOrderedEnumerable<T> ThenByDirectional<T,TKey>(this IOrderedEnumerable<T> source,Func<T,TKey> key,bool descending)
+        => descending?source.ThenByDescending(key):source.ThenBy(key);
+}
