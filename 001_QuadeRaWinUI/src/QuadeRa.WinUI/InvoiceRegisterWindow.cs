@@ -93,9 +93,11 @@ public sealed class InvoiceRegisterWindow : Window
         tableGrid.Children.Add(_list);
         var tableScroll=new ScrollViewer{HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollMode=ScrollMode.Enabled,VerticalScrollBarVisibility=ScrollBarVisibility.Disabled,VerticalScrollMode=ScrollMode.Disabled,Content=tableGrid};
         Grid.SetRow(tableScroll,1);p.Children.Add(tableScroll);
-        var bottom=new Grid{ColumnSpacing=12}; bottom.ColumnDefinitions.Add(new() {Width=new GridLength(1,GridUnitType.Star)});
-        bottom.ColumnDefinitions.Add(new(){Width=GridLength.Auto}); bottom.ColumnDefinitions.Add(new(){Width=GridLength.Auto});
+        var bottom=new Grid{ColumnSpacing=12}; bottom.ColumnDefinitions.Add(new() {Width=GridLength.Auto});
+        bottom.ColumnDefinitions.Add(new(){Width=new GridLength(1,GridUnitType.Star)}); bottom.ColumnDefinitions.Add(new(){Width=GridLength.Auto});
         bottom.Children.Add(_summaryButton);
+        var actions=new StackPanel{Orientation=Orientation.Horizontal,Spacing=8,Children={_openButton,_templateButton,_correctionButton,Separator(),_pdfButton,_printButton,_shareButton,Separator(),_paidButton,_unpaidButton,Separator(),_archiveButton,_deleteButton}};
+        var actionScroll=new ScrollViewer{HorizontalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollMode=ScrollMode.Enabled,VerticalScrollBarVisibility=ScrollBarVisibility.Disabled,VerticalScrollMode=ScrollMode.Disabled,Content=actions}; Grid.SetColumn(actionScroll,1); bottom.Children.Add(actionScroll);
         var close=new Button{Content="Zamknij",MinHeight=34,Padding=new Thickness(12,4,12,4)}; close.Click+=(_,_)=>Close(); Grid.SetColumn(close,2); bottom.Children.Add(close);
         Grid.SetRow(bottom,2);p.Children.Add(bottom);
         _search.TextChanged += (_,_)=>{_searchDebounceTimer.Stop();_searchDebounceTimer.Start();};
