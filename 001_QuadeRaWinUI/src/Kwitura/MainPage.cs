@@ -98,7 +98,7 @@ public sealed partial class MainPage : Page
         LastSaveText.Text = $"Wystawiono: {DateTime.Now:HH:mm}";
         UpdateDocumentState();
         ShowStatus($"Dokument wystawiony: {_invoice.InvoiceNumber}");
-        await ShowIssuedWorkflowAsync();
+        await ShowSuccessAsync();
     }
 
     private async Task<bool> ConfirmMfCountryConsistencyAsync()

@@ -39,7 +39,7 @@ public sealed partial class MainPage
             if (!string.Equals(line.CurrencyCode, _invoice.CurrencyCode, StringComparison.OrdinalIgnoreCase)) issues.Add($"Pozycja '{line.Name}': waluta produktu nie pasuje do waluty faktury.");
         }
         if (HasLineCalculationMismatch()) issues.Add("Wartość pozycji jest niespójna z ilością i ceną.");
-        if (PaymentMethodBox.SelectedItem is PaymentMethodOption method && InvoiceDraftCalculator.PaymentAccountRequired(method.Type) && PaymentAccountBox.SelectedItem == null) issues.Add("Wybierz rachunek/dane płatnicze dla tej formy płatności.");
+        if (PaymentMethodBox.SelectedItem is PaymentMethodOption method && InvoiceDraftCalculator.RequiredPaymentAccountType(method.Type).HasValue && PaymentAccountBox.SelectedItem == null) issues.Add("Wybierz rachunek/dane płatnicze dla tej formy płatności.");
         return issues.Distinct().ToList();
     }
 
@@ -311,7 +311,7 @@ public sealed partial class MainPage
             : value;
     }
 
-    private static string EnsureInternalInvoiceNumber(string visibleInvoiceNumber, string currentInternalNumber)
+    private static string EnsureInternalInvoiceNumber(string visibleInvoiceNumber, string? currentInternalNumber = null)
     {
         var visible = visibleInvoiceNumber.Trim();
         if (!string.IsNullOrWhiteSpace(currentInternalNumber) && DisplayInvoiceNumber(currentInternalNumber) == visible)

@@ -334,7 +334,7 @@ public sealed partial class MainPage : Page
     private async void CustomerSnapshot_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!_loadingUi)
-            await HandleCustomerCountrySelectionChangedAsync();
+            await OnCustomerCountryChangedAsync();
     }
 
     private void PaymentMethodBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

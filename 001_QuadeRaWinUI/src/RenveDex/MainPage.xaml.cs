@@ -59,7 +59,7 @@ public sealed partial class MainPage : Page
     private async void AddProduct_Click(object sender, RoutedEventArgs e) => await RunAsync("dodanie produktu", AddProductAsync);
     private async void ChooseProduct_Click(object sender, RoutedEventArgs e) => await RunAsync("wybór produktu", ChooseProductAsync);
     private async void Validate_Click(object sender, RoutedEventArgs e) => await RunAsync("weryfikacja", ValidateAsync);
-    private async void Issue_Click(object sender, RoutedEventArgs e) => await RunAsync("wystawienie", IssueAsync);
+    private async void Issue_Click(object sender, RoutedEventArgs e) => await RunAsync("wystawienie", IssueDocumentAsync);
     private async void Correction_Click(object sender, RoutedEventArgs e) => await RunAsync("korekta", CreateCorrectionAsync);
     private async void Pdf_Click(object sender, RoutedEventArgs e) => await RunAsync("PDF", PdfAsync);
     private async void Print_Click(object sender, RoutedEventArgs e) => await RunAsync("druk", PrintAsync);

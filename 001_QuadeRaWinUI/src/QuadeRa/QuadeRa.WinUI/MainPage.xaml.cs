@@ -275,7 +275,7 @@ public sealed partial class MainPage
         catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException or InvalidOperationException)
         {
             WinUiRuntimeErrorLogger.Log(ex, nameof(SharePdfAsync));
-            await ShowPdfFallbackAsync("Nie udało się otworzyć systemowego udostępniania.\n\nPDF został zapisany i możesz go wysłać ręcznie.");
+            await ShowPdfResultAsync("Nie udało się otworzyć systemowego udostępniania.\n\nPDF został zapisany i możesz go wysłać ręcznie.");
         }
     }
 
@@ -318,21 +318,21 @@ public sealed partial class MainPage
             var printService = scope.ServiceProvider.GetRequiredService<IInvoicePrintService>();
             var result = await printService.PrintAsync(_invoice.Id, WindowNative.GetWindowHandle(App.MainWindow));
 
-            if (result.Status == PrintResultStatus.Success)
+            if (result.Status == PrintResultStatus.Printed)
             {
                 ShowStatus("Dokument wysłany do drukarki.");
                 return;
             }
 
-            if (result.Status == PrintResultStatus.Fallback)
+            if (result.Status == PrintResultStatus.Failed)
             {
-                await ShowPdfFallbackAsync(result.ErrorMessage ?? "Nie udało się otworzyć drukowania.\n\nPDF został zapisany i możesz go wydrukować ręcznie.");
+                await ShowPdfResultAsync(result.ErrorMessage ?? "Nie udało się otworzyć drukowania.\n\nPDF został zapisany i możesz go wydrukować ręcznie.");
             }
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or System.Runtime.InteropServices.COMException or InvalidOperationException)
         {
             WinUiRuntimeErrorLogger.Log(ex, nameof(PrintAsync));
-            await ShowPdfFallbackAsync("Nie udało się otworzyć systemowego drukowania.\n\nPDF został zapisany i możesz go wydrukować ręcznie.");
+            await ShowPdfResultAsync("Nie udało się otworzyć systemowego drukowania.\n\nPDF został zapisany i możesz go wydrukować ręcznie.");
         }
         finally
         {

@@ -144,7 +144,7 @@ public sealed partial class MainPage : Page
 
     private async Task AddProductAsync()
     {
-        var product = await ShowProductDialogAsync();
+        var product = await EditProductAsync();
         if (product is null) return;
         using var scope = Scope();
         var saved = await scope.ServiceProvider.GetRequiredService<IProductServiceCatalog>().SaveAsync(product);
@@ -161,7 +161,7 @@ public sealed partial class MainPage : Page
             await ShowMessageAsync("Produkty/usługi", "Brak produktów w bazie. Użyj przycisku Dodaj nowy produkt.");
             return;
         }
-        var selected = await ShowProductSelectionDialogAsync(rows.Select(ProductOption.From).ToList());
+        var selected = await PickProductFromListAsync(rows.Select(ProductOption.From).ToList());
         if (selected is null) return;
         var product = await scope.ServiceProvider.GetRequiredService<IProductServiceCatalog>().GetAsync(selected.Id);
         if (product is not null) await AddProductLineAsync(product);
@@ -189,7 +189,7 @@ public sealed partial class MainPage : Page
     {
         using var scope = Scope();
         var rows = await scope.ServiceProvider.GetRequiredService<IInvoiceDraftService>().GetDraftsAsync();
-        var selected = await ShowDraftSelectionDialogAsync(rows.Select(DraftOption.From).ToList());
+        var selected = await PickDraftAsync(rows.Select(DraftOption.From).ToList());
         if (selected is null) return;
         var invoice = await scope.ServiceProvider.GetRequiredService<IInvoiceDraftService>().GetDraftAsync(selected.Id);
         if (invoice is null) return;
