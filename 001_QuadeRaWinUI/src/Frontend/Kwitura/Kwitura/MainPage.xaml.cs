@@ -88,7 +88,7 @@ public sealed partial class MainPage
                 return;
 
             dialog.Tag = item.Tag;
-            _ = dialog.HideAsync();
+            dialog.Hide();
         };
 
         _contentDialogOpen = true;
@@ -250,7 +250,7 @@ public sealed partial class MainPage
         {
             try
             {
-                bool valid = TryParseDecimal(priceBox.Text, out _);
+                bool valid = TryParseDecimal(priceBox.Text, out var _);
                 priceError.Visibility = valid ? Visibility.Collapsed : Visibility.Visible;
 
                 if (!valid)
@@ -308,7 +308,7 @@ public sealed partial class MainPage
         {
             list.Items.Add(new ListViewItem
             {
-                Content = $"{product.Name} | {product.DefaultUnit} | {product.DefaultUnitPrice:0.00} | {product.DefaultCurrencyCode}",
+                Content = product.DisplayName,
                 Tag = product
             });
         }
