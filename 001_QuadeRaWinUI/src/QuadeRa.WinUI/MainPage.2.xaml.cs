@@ -115,35 +115,10 @@ public sealed partial class MainPage
             Spacing = 7,
             Children = { new ProgressRing { Width = 16, Height = 16, IsActive = true }, new TextBlock { Text = "Pobieranie danych" } }
         };
-        await RunAsync("pobieranie danych firmy", async () =>
-        {
-            if (string.IsNullOrWhiteSpace(CustomerNipBox.Text))
-                throw new InvalidOperationException("Podaj NIP firmy do wyszukania w GUS.");
-            using var scope = Scope();
-            var validator = scope.ServiceProvider.GetRequiredService<GusCompanyLookupService>();
-            var info = await validator.LookupByNipAsync(CustomerNipBox.Text);
-            if (info == null)
-                throw new InvalidOperationException("Nie znaleziono firmy w rejestrze GUS lub podany NIP jest nieprawidłowy.");
-            CustomerNameBox.Text = info.Name;
-            if (!string.IsNullOrWhiteSpace(info.Address)) CustomerAddressBox.Text = info.Address;
-            else if (string.IsNullOrWhiteSpace(CustomerAddressBox.Text) && !string.IsNullOrWhiteSpace(info.StreetAddress))
-                CustomerAddressBox.Text = info.StreetAddress;
-            if (!string.IsNullOrWhiteSpace(info.StreetAddress)) CustomerStreetBox.Text = info.StreetAddress;
-            if (!string.IsNullOrWhiteSpace(info.PropertyNumber)) CustomerHouseNumberBox.Text = info.PropertyNumber;
-            if (!string.IsNullOrWhiteSpace(info.FlatNumber)) CustomerBuildingBox.Text = info.FlatNumber;
-            if (!string.IsNullOrWhiteSpace(info.City)) CustomerCityBox.Text = info.City;
-            if (!string.IsNullOrWhiteSpace(info.PostalCode)) CustomerPostalBox.Text = info.PostalCode;
-            CustomerCountryBox.SelectedItem = CountryCatalog.FindByAlpha2(info.CountryCode);
-            CustomerTaxBox.Text = string.IsNullOrWhiteSpace(info.Nip) ? NipValidator.Normalize(CustomerNipBox.Text) : info.Nip;
-            CustomerRegonBox.Text = info.Regon;
-            ValidationBar.Title = $"✓ Pobrano: {info.Name}";
-            ValidationBar.Message = "Dane zaktualizowane — sprawdź i zapisz do bazy.";
-            ValidationBar.Severity = InfoBarSeverity.Success;
-            ValidationBar.IsOpen = true;
-            ShowStatus("Pobrano dane firmy z GUS: " + info.Name);
-        });
+        await RunAsync("pobieranie danych firmy", FetchGusCustomerDataAsync);
         GusButton.IsEnabled = true;
-        GusButton.Content = originalContent;
+        if ((GusButton.Content as StackPanel)?.Children.FirstOrDefault() is SymbolIcon) _ = RestoreGusButtonContentAsync(originalContent);
+        else GusButton.Content = originalContent;
     }
 
     private async void SaveCustomerSnapshotToBase_Click(object sender, RoutedEventArgs e)
