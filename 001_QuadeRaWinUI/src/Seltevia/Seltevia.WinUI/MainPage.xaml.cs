@@ -37,7 +37,7 @@ public sealed partial class MainPage : Page
     private void LoadInvoiceToUi()
     {
         _loadingUi = true;
-        DocumentTypeBox.SelectedIndex = _invoice.DocumentType switch { InvoiceDocumentType.Invoice => 1, InvoiceDocumentType.Correction => 2, _ => 0 };
+        DocumentTypeBox.SelectedIndex = _invoice.DocumentType switch { InvoiceDocumentType.Proforma => 1, InvoiceDocumentType.Correction => 2, _ => 0 };
         CurrencyBox.SelectedItem = CurrencyCatalog.Common.Contains(_invoice.CurrencyCode) ? _invoice.CurrencyCode : "PLN";
         InvoiceNumberBox.Text = DisplayInvoiceNumber(_invoice.InvoiceNumber);
         IssueDatePicker.Date = _invoice.IssueDate.ToDateTime(TimeOnly.MinValue);
@@ -64,6 +64,7 @@ public sealed partial class MainPage : Page
         foreach (var item in _invoice.Items.OrderBy(x => x.LineNumber))
             AddLineRow(InvoiceLineRow.FromItem(item));
         RefreshPaymentSummaryAsync(null);
+        _loadingUi = false;
     }
 
 
@@ -222,7 +223,7 @@ public sealed partial class MainPage : Page
 
     private void SyncUiToInvoice()
     {
-        _invoice.DocumentType = DocumentTypeBox.SelectedIndex switch { 1 => InvoiceDocumentType.Invoice, 2 => InvoiceDocumentType.Correction, _ => InvoiceDocumentType.Proforma };
+        _invoice.DocumentType = DocumentTypeBox.SelectedIndex switch { 1 => InvoiceDocumentType.Proforma, 2 => InvoiceDocumentType.Correction, _ => InvoiceDocumentType.Invoice };
         _invoice.InvoiceNumber = EnsureInternalInvoiceNumber(InvoiceNumberBox.Text, _invoice.InvoiceNumber);
         _invoice.IssueDate = DateOnly.FromDateTime(IssueDatePicker.Date?.DateTime ?? DateTime.Today);
         _invoice.ServiceDate = _invoice.IssueDate;
