@@ -340,7 +340,7 @@ public sealed partial class MainPage : Page
     private void PaymentMethodBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         var option = PaymentMethodBox.SelectedItem as PaymentMethodOption;
-        _invoice.PaymentMethodId = option?.Id;
+        if (!_loadingUi) _invoice.PaymentMethodId = option?.Id;
         PaymentMethodSelectedText.Text = option?.DisplayName ?? "Wybierz";
         PaymentMethodList.SelectedItem = option;
         PaymentMethodSelectorButton.ClearValue(Control.BorderBrushProperty);
@@ -364,7 +364,7 @@ public sealed partial class MainPage : Page
 
     private void PaymentAccountBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        _invoice.PaymentAccountId = (PaymentAccountBox.SelectedItem as PaymentAccountOption)?.Id;
+        if (!_loadingUi) _invoice.PaymentAccountId = (PaymentAccountBox.SelectedItem as PaymentAccountOption)?.Id;
         RefreshPaymentAccountWarning();
         if (PaymentAccountBox.SelectedItem is not null)
             PaymentAccountBox.ClearValue(Control.BorderBrushProperty);

@@ -85,6 +85,7 @@ public sealed partial class MainPage : Page
 
     private async Task LoadLookupsAsync(IServiceProvider provider)
     {
+        _loadingUi = true;
         var customerService = provider.GetRequiredService<ICustomerService>();
         var customers = await customerService.SearchAsync(new CustomerSearchOptions(null, false, 200));
         _customerOptions = customers.Select(MainPage.CustomerOption.From).ToList();
@@ -100,6 +101,9 @@ public sealed partial class MainPage : Page
         _paymentAccountOptions = accounts.Where(x => x.IsActive).Select(MainPage.PaymentAccountOption.From).ToList();
         RefreshAccountChoices();
         PaymentAccountBox.DisplayMemberPath = nameof(MainPage.PaymentAccountOption.DisplayName);
+        SelectPaymentMethod(_invoice.PaymentMethodId);
+        SelectPaymentAccount(_invoice.PaymentAccountId);
+        _loadingUi = false;
     }
 
 
