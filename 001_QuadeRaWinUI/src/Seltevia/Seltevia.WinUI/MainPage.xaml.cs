@@ -63,6 +63,7 @@ public sealed partial class MainPage : Page
         _lines.Clear();
         foreach (var item in _invoice.Items.OrderBy(x => x.LineNumber))
             AddLineRow(InvoiceLineRow.FromItem(item));
+        foreach (var line in _lines) line.CurrencyCode = _invoice.CurrencyCode;
         RefreshPaymentSummaryAsync(null);
         _loadingUi = false;
     }
