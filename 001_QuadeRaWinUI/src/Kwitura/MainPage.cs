@@ -92,9 +92,9 @@ public sealed partial class MainPage : Page
         _invoice = await scope.ServiceProvider.GetRequiredService<IInvoiceDraftService>().SaveDraftAsync(_invoice);
         _invoice = await scope.ServiceProvider.GetRequiredService<IInvoiceIssueService>().IssueAsync(_invoice.Id);
         var pdf = await scope.ServiceProvider.GetRequiredService<IInvoicePdfService>().GenerateAsync(_invoice.Id, null);
-        _lastPdfPath = pdf.FilePath;
 
         LoadInvoiceToUi();
+        _lastPdfPath = pdf.FilePath;
         LastSaveText.Text = $"Wystawiono: {DateTime.Now:HH:mm}";
         UpdateDocumentState();
         ShowStatus($"Dokument wystawiony: {_invoice.InvoiceNumber}");

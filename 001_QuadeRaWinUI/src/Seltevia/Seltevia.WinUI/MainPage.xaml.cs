@@ -37,6 +37,7 @@ public sealed partial class MainPage : Page
     private void LoadInvoiceToUi()
     {
         _loadingUi = true;
+        _lastPdfPath = null;
         DocumentTypeBox.SelectedIndex = _invoice.DocumentType switch { InvoiceDocumentType.Proforma => 1, InvoiceDocumentType.Correction => 2, _ => 0 };
         CurrencyBox.SelectedItem = CurrencyCatalog.Common.Contains(_invoice.CurrencyCode) ? _invoice.CurrencyCode : "PLN";
         InvoiceNumberBox.Text = DisplayInvoiceNumber(_invoice.InvoiceNumber);
