@@ -236,6 +236,7 @@ public sealed partial class MainPage
         _invoice = draft;
         await LoadLookupsAsync(scope.ServiceProvider);
         LoadInvoiceToUi();
+        UpdateDocumentState();
         LastSaveText.Text = "Utworzono draft korekty";
         ShowStatus("Utworzono draft korekty.");
     }

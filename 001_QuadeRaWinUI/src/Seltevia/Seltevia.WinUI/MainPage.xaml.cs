@@ -199,6 +199,7 @@ public sealed partial class MainPage : Page
         _invoice = invoice;
         await LoadLookupsAsync(scope.ServiceProvider);
         LoadInvoiceToUi();
+        UpdateDocumentState();
         LastSaveText.Text = "Wczytano draft";
         ShowStatus("Draft otwarty.");
     }
