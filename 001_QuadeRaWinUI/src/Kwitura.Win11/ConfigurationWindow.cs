@@ -181,7 +181,7 @@ public sealed partial class ConfigurationWindow : Window
         }
     }
     private UIElement LogoForm() => Form([
-        ButtonRow(AsyncButton("Wybierz logo", ChooseLogoAsync), AsyncButton("Usuń logo", RemoveLogoAsync)),
+        ButtonRow(AsyncButton("Wybierz logo", PickLogoAsync), AsyncButton("Usuń logo", RemoveLogoAsync)),
         _logoFrame,
         new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Children = { _logoWidth, _logoScaleText } },
         _logoAlign,

@@ -34,7 +34,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
 
     private async Task PreviewPdfAsync()
     {
-        await RenderAppearancePreviewAsync();
+        await LoadAppearancePreviewAsync();
         Saved("Odświeżono podgląd PDF");
     }
 
@@ -232,11 +232,11 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
     }
 
     private Task ContactEmailAsync() =>
-        LaunchMailAsync("Kwitura v" + AppVersion() + " - kontakt", string.Empty,
+        SendFeedbackEmailAsync("Kwitura v" + AppVersion() + " - kontakt", string.Empty,
             "Nie udało się otworzyć domyślnej aplikacji pocztowej.");
 
     private Task ReportIssueAsync() =>
-        LaunchMailAsync("Kwitura v" + AppVersion() + " - zgłoszenie", BuildIssueBody(),
+        SendFeedbackEmailAsync("Kwitura v" + AppVersion() + " - zgłoszenie", BuildIssueBody(),
             "Nie udało się otworzyć domyślnej aplikacji pocztowej.");
 
     private static string BuildIssueBody() =>

@@ -141,7 +141,7 @@ public sealed partial class ConfigurationWindow : Window
         if (fresh is null) { Saved("Nie znaleziono rachunku"); return; }
         WinUiRuntimeErrorLogger.LogInfo("PaymentAccount edit loaded by id", AccountDebugText(fresh));
         var copy = Copy(fresh);
-        var updated = await AccountDialogAsync(copy, true);
+        var updated = await PromptPaymentAccountAsync(copy, true);
         if (updated is null) return;
         await SaveAccountAndRefreshAsync(updated);
         Saved("Rachunek zapisany");
@@ -220,6 +220,6 @@ public sealed partial class ConfigurationWindow : Window
     private async void AppearancePreviewTimer_Tick(DispatcherQueueTimer sender, object args)
     {
         sender.Stop();
-        await RenderAppearancePreviewAsync();
+        await LoadAppearancePreviewAsync();
     }
 }
