@@ -279,6 +279,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
         foreach (var button in buttons) { Detach(button); panel.Children.Add(button); }
         return panel;
     }
+    private static StackPanel Form(params UIElement[] children) => Form((IEnumerable<UIElement>)children);
     private static StackPanel ButtonRow(params Button[] buttons)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -300,6 +301,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
     };
 
     private static TextBox Box(string header) => new() { Header = header, HorizontalAlignment = HorizontalAlignment.Stretch };
+    private static TextBlock Info(string text) => new() { Text = text, FontSize = 12, Opacity = .72, TextWrapping = TextWrapping.Wrap };
 
     private static ComboBox Combo(string header, System.Collections.IEnumerable items)
     {
@@ -307,6 +309,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
         foreach (var item in items) combo.Items.Add(item);
         return combo;
     }
+    private static ComboBox Combo(string header, params object[] items) => Combo(header, (System.Collections.IEnumerable)items);
 
     private static ComboBoxItem ModeItem(string text, InvoiceSequenceMode mode) => new() { Content = text, Tag = mode };
     private static ComboBoxItem AlignmentItem(string text, LogoAlignment alignment) => new() { Content = text, Tag = alignment };
