@@ -83,10 +83,11 @@ public sealed partial class ConfigurationWindow : Window
         number.BeforeTextChanging += (_, args) => args.Cancel = args.NewText.Any(ch => !char.IsLetterOrDigit(ch) && !char.IsWhiteSpace(ch));
         phone.BeforeTextChanging += (_, args) => args.Cancel = args.NewText.Any(ch => !char.IsDigit(ch) && !char.IsWhiteSpace(ch) && ch is not '+' and not '-');
         var fields = new StackPanel { Spacing = 12 };
+        var c = new AccountDetailsControl { account = account, fields = fields, type = type, name = name, country = country, number = number, phone = phone, email = email, currency = currency, isDefault = isDefault, isActive = isActive, error = error, owner = this, isNew = isNew };
         type.SelectionChanged += (_, _) => Render();
         country.SelectionChanged += (_, _) => Render();
         Render();
-        _accountEditorHost.Content = new StackPanel { Spacing = 16, Children = { title, fields, ButtonRow(AsyncButton("Zapisz", SaveAsync), new Button { Content = "Anuluj", MinHeight = 32 }), ButtonRow(AsyncButton("Usuń", DeleteAsync), AsyncButton("Dezaktywuj / Aktywuj", ToggleActiveAsync)) } };
+        _accountEditorHost.Content = new StackPanel { Spacing = 16, Children = { title, fields, ButtonRow(AsyncButton("Zapisz", c.SaveAsync), new Button { Content = "Anuluj", MinHeight = 32 }), ButtonRow(AsyncButton("Usuń", c.RemoveAsync), AsyncButton("Dezaktywuj / Aktywuj", c.ToggleActiveAsync)) } };
         ((Button)((StackPanel)((StackPanel)_accountEditorHost.Content).Children[2]).Children[1]).Click += (_, _) => { _selectedAccountId = null; ShowAccountPlaceholder(); };
 
         void Render()
