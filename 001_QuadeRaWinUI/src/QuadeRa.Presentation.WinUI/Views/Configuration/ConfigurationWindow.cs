@@ -29,11 +29,11 @@ public sealed partial class ConfigurationWindow : Window
         Grid.SetColumn(text, 1);
         grid.Children.Add(icon);
         grid.Children.Add(text);
-        return new ListViewItem { Content = grid, Tag = account.Id, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        return new ListViewItem { Content = grid, Tag = account, HorizontalContentAlignment = HorizontalAlignment.Stretch };
     }
     private async void AccountsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_accountsList.SelectedItem is not ListViewItem item || item.Tag is not Guid id) return;
+        if (_accountsList.SelectedItem is not ListViewItem item || item.Tag is not PaymentAccount { Id: var id }) return;
         _selectedAccountId = id;
         using var scope = _scopeFactory.CreateScope();
         var config = scope.ServiceProvider.GetRequiredService<IConfigurationService>();
@@ -105,7 +105,7 @@ public sealed partial class ConfigurationWindow : Window
     private void SelectAccountInList(Guid id)
     {
         foreach (var item in _accountsList.Items.OfType<ListViewItem>())
-            if (item.Tag is Guid accountId && accountId == id) { _accountsList.SelectedItem = item; break; }
+            if (item.Tag is PaymentAccount account && account.Id == id) { _accountsList.SelectedItem = item; break; }
     }
 
     private async Task RemoveAccountByIdAsync(Guid id)
