@@ -39,7 +39,7 @@ public static class DependencyInjection
         services.AddScoped<IInvoicePdfService, InvoicePdfService>();
         services.AddScoped<ICustomerPaymentService, CustomerPaymentService>();
         services.AddScoped<IBackupService, BackupService>();
-        services.AddSingleton<ICompanyLookupProvider>(_ => new MfWhiteListLookupProvider());
+        services.AddSingleton<ICompanyLookupProvider, MfWhiteListLookupProvider>();
         services.AddSingleton<ICompanyLookupService, CompanyLookupService>();
         services.AddScoped<IGusCredentialStore, GusCredentialStore>();
         services.AddScoped<ILogoStorageService, LogoStorageService>();

@@ -9,17 +9,17 @@ namespace QuadeRa.Infrastructure.CompanyLookup;
 
 /// <summary>
 /// Polish companies from the Ministry of Finance VAT taxpayer list ("Wykaz podatników VAT", no API key).
-/// The address comes from <paramref name="baseUrl"/>, else QUADERA_MF_API_URL, else the public register.
+/// The address comes from QUADERA_MF_API_URL, else the public register.
 /// </summary>
-public sealed partial class MfWhiteListLookupProvider(string? baseUrl = null) : ICompanyLookupProvider, IDisposable
+public sealed partial class MfWhiteListLookupProvider : ICompanyLookupProvider, IDisposable
 {
-    public const string DefaultBaseUrl = "https://wl-api.mf.gov.pl/";
+    private const string DefaultBaseUrl = "https://wl-api.mf.gov.pl/";
     private const string Register = "wykaz podatników VAT Ministerstwa Finansów";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private readonly HttpClient http = new()
     {
-        BaseAddress = new Uri((baseUrl ?? Environment.GetEnvironmentVariable("QUADERA_MF_API_URL") ?? DefaultBaseUrl).TrimEnd('/') + "/"),
+        BaseAddress = new Uri((Environment.GetEnvironmentVariable("QUADERA_MF_API_URL") ?? DefaultBaseUrl).TrimEnd('/') + "/"),
         Timeout = TimeSpan.FromSeconds(15)
     };
 
@@ -88,7 +88,7 @@ public sealed partial class MfWhiteListLookupProvider(string? baseUrl = null) : 
     public void Dispose() => http.Dispose();
 
     /// <summary>"UL. PRZYKŁADOWA 1, 00-001 WARSZAWA" → street line, postal code, city.</summary>
-    internal static (string? Street, string? PostalCode, string? City) SplitAddress(string? address)
+    private static (string? Street, string? PostalCode, string? City) SplitAddress(string? address)
     {
         if (string.IsNullOrWhiteSpace(address)) return (null, null, null);
         var match = AddressPattern().Match(address.Trim());
