@@ -62,8 +62,9 @@ public sealed partial class ConfigurationWindow : Window
     private void ShowAccountEditor(PaymentAccount account, bool isNew)
     {
         var title = new TextBlock { Text = isNew ? "Nowy rachunek" : account.Label, FontSize = 18, FontWeight = FontWeights.SemiBold };
-        var type = Combo("Typ rachunku", Enum.GetValues<PaymentAccountType>().Where(x => x != PaymentAccountType.Other));
-        type.SelectedItem = account.Type;
+        var types = Enum.GetValues<PaymentAccountType>().Where(x => x != PaymentAccountType.Other).ToList();
+        var type = Combo("Typ rachunku", types);
+        type.SelectedIndex = types.IndexOf(account.Type);
         type.IsEnabled = isNew;
         var name = Box("Nazwa rachunku *");
         name.Text = account.Label;
