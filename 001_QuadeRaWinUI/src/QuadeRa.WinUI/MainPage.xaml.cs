@@ -243,7 +243,6 @@ public sealed partial class MainPage : Page
         if (option.Id == Guid.Empty)
         {
             sender.Text = option.NewName ?? string.Empty;
-            await AddCustomerAsync();
             return;
         }
 
