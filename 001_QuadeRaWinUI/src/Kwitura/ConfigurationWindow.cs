@@ -160,8 +160,16 @@ public sealed partial class ConfigurationWindow : Window
         }
 
         using var scope = _scopeFactory.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IBackupService>().RestoreAsync(file.Path);
-        await LoadBackupInfoAsync();
+        try
+        {
+            await scope.ServiceProvider.GetRequiredService<IBackupService>().RestoreAsync(file.Path);
+        }
+        catch (InvalidOperationException ex)
+        {
+            Feedback(ex.Message, InfoBarSeverity.Error);
+            return;
+        }
+        await LoadAsync();
         Saved("Przywrócono kopię");
     }
 }
