@@ -39,7 +39,7 @@ public sealed class ConfigurationJobTests
     {
         using var app = await TestApp.StartAsync();
         var methods = await app.RunAsync<IConfigurationService, IReadOnlyList<PaymentMethod>>(x => x.GetPaymentMethodsAsync());
-        Assert.Equal([PaymentMethodType.BankTransfer, PaymentMethodType.Cash, PaymentMethodType.Blik, PaymentMethodType.Card, PaymentMethodType.Zaliczka, PaymentMethodType.PaymentLink], methods.Select(x => x.Type));
+        Assert.Equal([PaymentMethodType.BankTransfer, PaymentMethodType.Cash, PaymentMethodType.Blik, PaymentMethodType.Card, PaymentMethodType.Zaliczka, PaymentMethodType.PaymentLink, PaymentMethodType.PayPal], methods.Select(x => x.Type));
         Assert.Equal(PaymentMethodType.BankTransfer, Assert.Single(methods, x => x.IsDefault).Type);
 
         methods[2].IsDefault = true;
@@ -47,7 +47,7 @@ public sealed class ConfigurationJobTests
         await app.RunAsync<IConfigurationService>(x => x.SavePaymentMethodsAsync(methods));
 
         var saved = await app.RunAsync<IConfigurationService, IReadOnlyList<PaymentMethod>>(x => x.GetPaymentMethodsAsync());
-        Assert.Equal(6, saved.Count);
+        Assert.Equal(7, saved.Count);
         Assert.Equal(PaymentMethodType.BankTransfer, Assert.Single(saved, x => x.IsDefault).Type);
         Assert.False(saved[5].IsActive);
     }

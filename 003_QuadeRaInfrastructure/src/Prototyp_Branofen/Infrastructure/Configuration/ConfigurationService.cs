@@ -56,7 +56,8 @@ public sealed class ConfigurationService : IConfigurationService
             PaymentMethodType.Blik,
             PaymentMethodType.Card,
             PaymentMethodType.Zaliczka,
-            PaymentMethodType.PaymentLink
+            PaymentMethodType.PaymentLink,
+            PaymentMethodType.PayPal
         };
 
         var order = 0;
