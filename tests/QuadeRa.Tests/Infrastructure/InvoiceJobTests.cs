@@ -1,3 +1,4 @@
+using QuadeRa.Application.Configuration;
 using QuadeRa.Application.Invoices;
 using QuadeRa.Application.Products;
 using QuadeRa.Domain.Entities;
@@ -87,5 +88,28 @@ public sealed class InvoiceJobTests
         await app.RunAsync<IInvoiceDraftService>(x => x.SaveDraftAsync(correction));
         var issued = await app.IssueAsync(correction.Id);
         Assert.Equal(($"Korekta {Year}/1", InvoiceStatus.Issued, 1000m), (issued.InvoiceNumber, issued.Status, issued.Total));
+    }
+
+    [Fact]
+    public async Task Card_invoice_needs_no_account_and_a_paypal_invoice_needs_a_paypal_account()
+    {
+        using var app = await TestApp.StartAsync();
+        await app.CompanyAndBankAccountAsync();
+        var paypal = new PaymentAccount { Type = PaymentAccountType.PayPal, Label = "PayPal", AccountEmail = "kasa@branofen.pl" };
+        await app.RunAsync<IConfigurationService>(x => x.SavePaymentAccountAsync(paypal));
+        var customer = await app.CustomerAsync();
+        var methods = await app.RunAsync<IConfigurationService, IReadOnlyList<PaymentMethod>>(x => x.GetPaymentMethodsAsync());
+        async Task<Guid> DraftPaidByAsync(PaymentMethodType type, Guid? accountId)
+        {
+            var draft = await app.DraftAsync(customer.Id, ("Okno", 1, 100));
+            (draft.PaymentMethodId, draft.PaymentAccountId) = (methods.Single(x => x.Type == type).Id, accountId);
+            return (await app.RunAsync<IInvoiceDraftService, Invoice>(x => x.SaveDraftAsync(draft))).Id;
+        }
+
+        Assert.Equal(InvoiceStatus.Issued, (await app.IssueAsync(await DraftPaidByAsync(PaymentMethodType.Card, null))).Status);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(async () => await app.IssueAsync(await DraftPaidByAsync(PaymentMethodType.PayPal, null)));
+        Assert.Equal("Wybierz rachunek/dane płatnicze dla tej formy płatności.", refused.Message);
+        var issued = await app.IssueAsync(await DraftPaidByAsync(PaymentMethodType.PayPal, paypal.Id));
+        Assert.Equal(("PayPal", "PayPal: kasa@branofen.pl (PLN)"), (issued.PaymentMethodSnapshot, issued.PaymentAccountSnapshot));
     }
 }

@@ -18,7 +18,7 @@ public static class InvoiceDraftCalculator
         {
             PaymentMethodType.BankTransfer => PaymentAccountType.Bank,
             PaymentMethodType.Blik => PaymentAccountType.Blik,
-            PaymentMethodType.Card => PaymentAccountType.CardTerminal,
+            PaymentMethodType.PayPal => PaymentAccountType.PayPal,
             _ => null
         };
 }

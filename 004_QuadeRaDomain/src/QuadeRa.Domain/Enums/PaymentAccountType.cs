@@ -5,6 +5,5 @@ public enum PaymentAccountType
     Bank,
     Blik,
     PayPal,
-    CardTerminal,
     Other
 }
