@@ -27,7 +27,7 @@ public static class DependencyInjection
         services.AddLogging();
         services.AddSingleton<IAppPathService>(_ => new AppPathService());
         services.AddDbContext<InvoiceDbContext>((provider, options) =>
-            options.UseSqlite($"Data Source={provider.GetRequiredService<IAppPathService>().DatabasePath}"));
+            options.UseSqlite($"Data Source={provider.GetRequiredService<IAppPathService>().DatabasePath}").AddInterceptors(new SqliteUpperInterceptor()));
         services.AddScoped<IDatabaseInitializer, DatabaseInitializer>();
         services.AddScoped<IConfigurationService, ConfigurationService>();
         services.AddScoped<ICustomerService, CustomerService>();

@@ -1,4 +1,5 @@
 using QuadeRa.Application.Customers;
+using QuadeRa.Application.Invoices;
 using QuadeRa.Application.Products;
 using QuadeRa.Domain.Entities;
 using QuadeRa.Domain.Enums;
@@ -56,5 +57,17 @@ public sealed class CatalogJobTests
             Assert.Equal(["Montaż"], (await catalog.SearchAsync(new ProductSearchOptions())).Select(x => x.Name));
             Assert.Equal(2, (await catalog.SearchAsync(new ProductSearchOptions(IncludeInactive: true))).Count);
         });
+    }
+
+    [Fact]
+    public async Task Customer_and_register_searches_match_polish_letters_in_any_case()
+    {
+        using var app = await TestApp.StartAsync();
+        var invoice = await app.IssuedInvoiceAsync(("Okno", 1, 100));
+
+        var customer = Assert.Single(await app.RunAsync<ICustomerService, IReadOnlyList<CustomerListItem>>(x => x.SearchAsync(new CustomerSearchOptions("łódź"))));
+        Assert.Equal(invoice.CustomerId, customer.Id);
+        var listed = Assert.Single(await app.RunAsync<IInvoiceRegisterService, IReadOnlyList<InvoiceRegisterItem>>(x => x.SearchAsync(new InvoiceRegisterFilter(Text: "ŻABKA ŁÓDŹ"))));
+        Assert.Equal(invoice.Id, listed.Id);
     }
 }
