@@ -37,6 +37,7 @@ public sealed class InvoiceDraftService(InvoiceDbContext dbContext, IConfigurati
             PaymentMethodId = defaults.PaymentMethodId,
             PaymentAccountId = defaults.PaymentAccountId,
             PaymentStatus = defaults.PaymentStatus,
+            PrintFooter = !string.Equals(await configurationService.GetSettingAsync("InvoiceFooterEnabled", cancellationToken), "False", StringComparison.OrdinalIgnoreCase),
             Status = InvoiceStatus.Draft,
             DocumentType = InvoiceDocumentType.Invoice
         };
