@@ -1,4 +1,7 @@
+using QuadeRa.Application.Backup;
+using QuadeRa.Application.Configuration;
 using QuadeRa.Application.Invoices;
+using QuadeRa.Application.Payments;
 using QuadeRa.Domain.Entities;
 using QuadeRa.Domain.Enums;
 using UglyToad.PdfPig;
@@ -54,5 +57,59 @@ public sealed class PdfJobTests
         var sample = await app.RunAsync<IInvoicePdfService, InvoicePdfResult>(x => x.GenerateSampleAsync());
         Assert.Equal("_podglad-faktury.pdf", sample.FileName);
         Assert.Contains("Usługa przykładowa", TextOf(sample.FilePath));
+    }
+
+    private static Task<InvoicePdfResult> PdfAsync(TestApp app, Guid invoiceId) => app.RunAsync<IInvoicePdfService, InvoicePdfResult>(x => x.GenerateAsync(invoiceId));
+
+    [Fact]
+    public async Task Footer_switched_off_in_the_settings_is_left_out_of_a_new_invoice()
+    {
+        using var app = await TestApp.StartAsync();
+        await app.RunAsync<IConfigurationService>(x => x.SaveSettingAsync("InvoiceFooterEnabled", false.ToString()));
+        var invoice = await app.IssuedInvoiceAsync(("Okno", 1, 100));
+
+        Assert.DoesNotContain("Dziękujemy za współpracę.", TextOf((await PdfAsync(app, invoice.Id)).FilePath));
+    }
+
+    [Fact]
+    public async Task Pdf_leaves_a_cancelled_prepayment_out_of_the_paid_amount()
+    {
+        using var app = await TestApp.StartAsync();
+        await app.CompanyAndBankAccountAsync();
+        var customer = await app.CustomerAsync();
+        var methodId = (await app.RunAsync<IConfigurationService, IReadOnlyList<PaymentMethod>>(x => x.GetPaymentMethodsAsync()))[0].Id;
+        var draft = await app.DraftAsync(customer.Id, ("Regał", 1, 4100));
+        var payments = new List<CustomerPayment>();
+        foreach (var (amount, allocated) in new[] { (2000m, 2000m), (500m, 300m) })
+        {
+            var payment = await app.RunAsync<ICustomerPaymentService, CustomerPayment>(x => x.SaveAsync(new CustomerPayment { CustomerId = customer.Id, PaymentMethodId = methodId, Date = new DateOnly(2026, 12, 1), Amount = amount }));
+            await app.RunAsync<ICustomerPaymentService, PaymentAllocation>(x => x.AllocatePaymentToDraftAsync(draft.Id, payment.Id, allocated));
+            payments.Add(payment);
+        }
+        payments[1].CancelledAtUtc = DateTimeOffset.UtcNow;
+        await app.RunAsync<ICustomerPaymentService>(x => x.SaveAsync(payments[1]));
+        await app.IssueAsync(draft.Id);
+
+        var text = TextOf((await PdfAsync(app, draft.Id)).FilePath);
+        Assert.Contains($"{2000m:N2} PLN", text);
+        Assert.Contains($"{2100m:N2} PLN", text);
+    }
+
+    [Fact]
+    public async Task Pdf_left_from_before_a_restore_is_not_reused_for_the_next_invoice_with_its_number()
+    {
+        using var app = await TestApp.StartAsync();
+        await app.CompanyAndBankAccountAsync();
+        var customer = await app.CustomerAsync();
+        var backup = await app.RunAsync<IBackupService, BackupInfo>(x => x.CreateBackupAsync());
+        var first = await app.IssueAsync((await app.DraftAsync(customer.Id, ("Regał", 1, 900))).Id);
+        await PdfAsync(app, first.Id);
+        await app.RunAsync<IBackupService>(x => x.RestoreAsync(backup.FilePath));
+
+        var next = await app.IssueAsync((await app.DraftAsync(customer.Id, ("Krzesło", 1, 450))).Id);
+        Assert.Equal(first.InvoiceNumber, next.InvoiceNumber);
+        var text = TextOf((await PdfAsync(app, next.Id)).FilePath);
+        Assert.Contains("Krzesło", text);
+        Assert.DoesNotContain("Regał", text);
     }
 }

@@ -32,8 +32,8 @@ public sealed class InvoicePdfService : IInvoicePdfService
         var fileName = SafeFileName(DisplayInvoiceNumber(invoice.InvoiceNumber) + ".pdf");
         var defaultPath = Path.Combine(directory, fileName);
         // Pełny dokument fiskalny utrwala pierwszy PDF. Kolejne eksporty tylko go kopiują,
-        // dzięki czemu zmiana logo nie rozjeżdża archiwum.
-        if (invoice.Status == InvoiceStatus.Issued && File.Exists(defaultPath))
+        // dzięki czemu zmiana logo nie rozjeżdża archiwum. Plik starszy niż wystawienie (np. po przywróceniu kopii) należy do innego dokumentu.
+        if (invoice.Status == InvoiceStatus.Issued && File.Exists(defaultPath) && File.GetLastWriteTimeUtc(defaultPath) >= (invoice.IssuedAt?.UtcDateTime ?? DateTime.MinValue))
         {
             if (!string.IsNullOrWhiteSpace(targetPath) && !Path.GetFullPath(defaultPath).Equals(Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
             {
@@ -182,7 +182,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
     }
     private async Task<InvoicePaymentSummary> GetPaymentSummaryAsync(Invoice invoice, CancellationToken cancellationToken)
     {
-        var paid = (await dbContext.PaymentAllocations.AsNoTracking().Where(x => x.InvoiceId == invoice.Id).Select(x => x.AppliedAmount).ToListAsync(cancellationToken)).Sum();
+        var paid = (await dbContext.PaymentAllocations.AsNoTracking().Where(x => x.InvoiceId == invoice.Id && dbContext.CustomerPayments.Any(p => p.Id == x.CustomerPaymentId && p.CancelledAtUtc == null)).Select(x => x.AppliedAmount).ToListAsync(cancellationToken)).Sum();
         return new(invoice.Total, paid, Math.Max(0, invoice.Total - paid), invoice.CurrencyCode);
     }
     /// <summary>
