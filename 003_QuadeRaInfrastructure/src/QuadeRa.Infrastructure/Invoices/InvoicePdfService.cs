@@ -19,7 +19,8 @@ public sealed class InvoicePdfService : IInvoicePdfService
     private readonly InvoiceDbContext dbContext;
     private readonly IAppPathService paths;
     private readonly IConfigurationService configuration;
-    public InvoicePdfService(InvoiceDbContext dbContext, IAppPathService pathService, IConfigurationService configurationService) { this.dbContext = dbContext; paths = pathService; configuration = configurationService; }
+    private readonly ICustomerPaymentService payments;
+    public InvoicePdfService(InvoiceDbContext dbContext, IAppPathService pathService, IConfigurationService configurationService, ICustomerPaymentService paymentService) { this.dbContext = dbContext; paths = pathService; configuration = configurationService; payments = paymentService; }
     static InvoicePdfService() => QuestPDF.Settings.License = LicenseType.Community;
     /// <summary>Finalny PDF jest w pełni zapisany i więcej się nie zmienia.</summary>
     public async Task<InvoicePdfResult> GenerateAsync(Guid invoiceId, string? targetPath = null, CancellationToken cancellationToken = default)
@@ -47,7 +48,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
         var company = await configuration.GetCompanyProfileAsync(cancellationToken);
         var footerText = await configuration.GetSettingAsync("InvoiceFooterText", cancellationToken) ?? "Dziękujemy za współpracę.";
         var accent = NormalizeAccent(await configuration.GetSettingAsync("InvoiceAccentColor", cancellationToken));
-        var paymentSummary = await GetPaymentSummaryAsync(invoice, cancellationToken);
+        var paymentSummary = await payments.GetInvoicePaymentSummaryAsync(invoice.Id, cancellationToken);
         var correctionSummary = await GetCorrectionSummaryAsync(invoice, cancellationToken);
         new InvoicePdfDocument(invoice, company, paths.RootDirectory, footerText, accent, paymentSummary, correctionSummary).GeneratePdf(path);
         return new InvoicePdfResult(path, Path.GetFileName(path));
@@ -179,11 +180,6 @@ public sealed class InvoicePdfService : IInvoicePdfService
             value = value.Replace("(" + invoice.CurrencyCode + ")", string.Empty, StringComparison.OrdinalIgnoreCase).Trim();
             return [method + " · " + value];
         }
-    }
-    private async Task<InvoicePaymentSummary> GetPaymentSummaryAsync(Invoice invoice, CancellationToken cancellationToken)
-    {
-        var paid = (await dbContext.PaymentAllocations.AsNoTracking().Where(x => x.InvoiceId == invoice.Id && dbContext.CustomerPayments.Any(p => p.Id == x.CustomerPaymentId && p.CancelledAtUtc == null)).Select(x => x.AppliedAmount).ToListAsync(cancellationToken)).Sum();
-        return new(invoice.Total, paid, Math.Max(0, invoice.Total - paid), invoice.CurrencyCode);
     }
     /// <summary>
     /// Liczy różnicę względem poprzedniego stanu: faktury pierwotnej albo ostatniej
