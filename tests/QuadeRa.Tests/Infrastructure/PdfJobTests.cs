@@ -62,13 +62,16 @@ public sealed class PdfJobTests
     private static Task<InvoicePdfResult> PdfAsync(TestApp app, Guid invoiceId) => app.RunAsync<IInvoicePdfService, InvoicePdfResult>(x => x.GenerateAsync(invoiceId));
 
     [Fact]
-    public async Task Footer_switched_off_in_the_settings_is_left_out_of_a_new_invoice()
+    public async Task Footer_switched_off_in_the_settings_is_left_out_of_a_new_invoice_and_of_its_correction()
     {
         using var app = await TestApp.StartAsync();
         await app.RunAsync<IConfigurationService>(x => x.SaveSettingAsync("InvoiceFooterEnabled", false.ToString()));
-        var invoice = await app.IssuedInvoiceAsync(("Okno", 1, 100));
+        var invoice = await app.IssuedInvoiceAsync(("Okno", 2, 100));
+        var correction = await app.RunAsync<IInvoiceCorrectionService, Invoice>(x => x.CreateCorrectionDraftAsync(invoice.Id));
+        await app.IssueAsync(correction.Id);
 
         Assert.DoesNotContain("Dziękujemy za współpracę.", TextOf((await PdfAsync(app, invoice.Id)).FilePath));
+        Assert.DoesNotContain("Dziękujemy za współpracę.", TextOf((await PdfAsync(app, correction.Id)).FilePath));
     }
 
     [Fact]
