@@ -38,7 +38,7 @@ public sealed class InvoiceCorrectionService(
             CurrencyCode = original.CurrencyCode,
             Language = original.Language,
             PaymentStatus = original.PaymentStatus,
-            PrintFooter = !string.Equals(await configurationService.GetSettingAsync("InvoiceFooterEnabled", cancellationToken), "False", StringComparison.OrdinalIgnoreCase),
+            PrintFooter = await configurationService.IsInvoiceFooterEnabledAsync(cancellationToken),
             CustomerId = original.CustomerId,
             PaymentMethodId = original.PaymentMethodId,
             PaymentAccountId = original.PaymentAccountId,

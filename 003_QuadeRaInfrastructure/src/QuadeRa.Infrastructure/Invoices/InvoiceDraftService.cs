@@ -37,7 +37,7 @@ public sealed class InvoiceDraftService(InvoiceDbContext dbContext, IConfigurati
             PaymentMethodId = defaults.PaymentMethodId,
             PaymentAccountId = defaults.PaymentAccountId,
             PaymentStatus = defaults.PaymentStatus,
-            PrintFooter = !string.Equals(await configurationService.GetSettingAsync("InvoiceFooterEnabled", cancellationToken), "False", StringComparison.OrdinalIgnoreCase),
+            PrintFooter = await configurationService.IsInvoiceFooterEnabledAsync(cancellationToken),
             Status = InvoiceStatus.Draft,
             DocumentType = InvoiceDocumentType.Invoice
         };

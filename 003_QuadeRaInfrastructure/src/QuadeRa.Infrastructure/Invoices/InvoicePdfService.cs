@@ -67,7 +67,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
             SellerSnapshot = new SellerSnapshot { Name = company?.Name ?? "Firma Demo Sp. z o.o.", Address = company?.Address ?? "ul. Testowa 1", PostalCode = company?.PostalCode ?? "15-001", City = company?.City ?? "Białystok", TaxIdentifier = company?.TaxIdentifier ?? "5420000000" },
             CustomerSnapshot = new CustomerSnapshot { Name = "Przykładowy klient Sp. z o.o.", Address = "ul. Przykładowa 10", PostalCode = "15-001", City = "Białystok", TaxIdentifier = "5421111111" },
             PaymentMethodSnapshot = "Przelew", PaymentAccountSnapshot = "PL00 0000 0000 0000 0000 0000 0000",
-            PrintFooter = !string.Equals(await configuration.GetSettingAsync("InvoiceFooterEnabled", cancellationToken), "False", StringComparison.OrdinalIgnoreCase)
+            PrintFooter = await configuration.IsInvoiceFooterEnabledAsync(cancellationToken)
         };
         invoice.AddItem(new InvoiceItem { LineNumber = 1, NameSnapshot = "Usługa przykładowa", UnitSnapshot = "szt.", Quantity = 1, UnitPrice = 2500m });
         new InvoicePdfDocument(invoice, company, paths.RootDirectory, footerText, accent, new InvoicePaymentSummary(invoice.Total, 0, invoice.Total, invoice.CurrencyCode), null).GeneratePdf(path);
