@@ -49,7 +49,7 @@ public sealed class InvoiceJobTests
     }
 
     [Fact]
-    public async Task Issue_gives_the_next_number_from_the_sequence_snapshots_and_locks_the_document()
+    public async Task Issue_gives_the_next_number_from_the_sequence_restarts_it_in_a_new_year_snapshots_and_locks_the_document()
     {
         using var app = await TestApp.StartAsync();
         var first = await app.IssuedInvoiceAsync(("Okno", 2, 999.99m));
@@ -61,6 +61,10 @@ public sealed class InvoiceJobTests
         Assert.Equal(("Przelew", $"Rachunek główny: {Seed.Iban} (PLN)"), (first.PaymentMethodSnapshot, first.PaymentAccountSnapshot));
         Assert.NotNull(first.IssuedAt);
         Assert.Equal(231, (await app.RunAsync<QuadeRa.Application.Configuration.IConfigurationService, InvoiceSequence>(x => x.GetInvoiceSequenceAsync())).LastNumber);
+        var nextYear = await app.DraftAsync(customerId, ("Rama", 1, 10));
+        nextYear.IssueDate = new DateOnly(Year + 1, 1, 4);
+        await app.RunAsync<IInvoiceDraftService>(x => x.SaveDraftAsync(nextYear));
+        Assert.Equal($"Inv {Year + 1}/1", (await app.IssueAsync(nextYear.Id)).InvoiceNumber);
 
         var again = await Assert.ThrowsAsync<InvalidOperationException>(() => app.IssueAsync(first.Id));
         Assert.Equal("Dokument został już wystawiony.", again.Message);

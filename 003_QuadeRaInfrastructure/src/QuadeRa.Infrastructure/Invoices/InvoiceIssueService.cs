@@ -88,6 +88,12 @@ public sealed class InvoiceIssueService : IInvoiceIssueService
 
         var sequence = await _configurationService.GetInvoiceSequenceAsync(invoice.DocumentType, cancellationToken);
         var issueDate = invoice.IssueDate == default ? DateOnly.FromDateTime(DateTime.Today) : invoice.IssueDate;
+        // Numeracja roczna i miesięczna zaczyna się od 1 w nowym okresie; ciągła nie.
+        if (sequence.Mode != InvoiceSequenceMode.Continuous && sequence.Year is { } year
+            && (year != issueDate.Year || (sequence.Mode == InvoiceSequenceMode.Monthly && sequence.Month is { } month && month != issueDate.Month)))
+        {
+            sequence.LastNumber = 0;
+        }
         sequence.Year = issueDate.Year;
         sequence.Month = sequence.Mode == InvoiceSequenceMode.Monthly ? issueDate.Month : sequence.Month;
 
