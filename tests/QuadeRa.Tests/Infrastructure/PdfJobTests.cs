@@ -17,7 +17,7 @@ public sealed class PdfJobTests
     }
 
     [Fact]
-    public async Task Issued_invoice_pdf_carries_number_customer_lines_and_total_and_is_kept_for_later_exports()
+    public async Task Issued_invoice_pdf_carries_number_customer_lines_and_total_and_is_kept_for_later_exports_even_when_first_exported_elsewhere()
     {
         using var app = await TestApp.StartAsync();
         var invoice = await app.IssuedInvoiceAsync(("Okno dachowe", 2, 1000), ("Montaż", 3, 150.5m));
@@ -36,6 +36,10 @@ public sealed class PdfJobTests
         var exported = await app.RunAsync<IInvoicePdfService, InvoicePdfResult>(x => x.GenerateAsync(invoice.Id, copy));
         Assert.Equal("faktura.pdf", exported.FileName);
         Assert.Equal(File.ReadAllBytes(pdf.FilePath), File.ReadAllBytes(copy));
+
+        var second = await app.IssueAsync((await app.DraftAsync(invoice.CustomerId!.Value, ("Drzwi", 1, 10))).Id);
+        await app.RunAsync<IInvoicePdfService, InvoicePdfResult>(x => x.GenerateAsync(second.Id, Path.Combine(app.Root, "eksport", "drzwi.pdf")));
+        Assert.True(File.Exists(Path.Combine(app.Root, "Pdf", $"Inv-{DateTime.Today.Year}-231.pdf")));
     }
 
     [Fact]

@@ -44,13 +44,20 @@ public sealed class InvoicePdfService : IInvoicePdfService
             }
             return new InvoicePdfResult(defaultPath, Path.GetFileName(defaultPath));
         }
-        var path = targetPath ?? defaultPath;
+        // Wystawiony dokument zawsze trafia najpierw do archiwum, a eksport pod inną ścieżkę jest jego kopią.
+        var path = invoice.Status == InvoiceStatus.Issued ? defaultPath : targetPath ?? defaultPath;
         var company = await configuration.GetCompanyProfileAsync(cancellationToken);
         var footerText = await configuration.GetSettingAsync("InvoiceFooterText", cancellationToken) ?? "Dziękujemy za współpracę.";
         var accent = NormalizeAccent(await configuration.GetSettingAsync("InvoiceAccentColor", cancellationToken));
         var paymentSummary = await payments.GetInvoicePaymentSummaryAsync(invoice.Id, cancellationToken);
         var correctionSummary = await GetCorrectionSummaryAsync(invoice, cancellationToken);
         new InvoicePdfDocument(invoice, company, paths.RootDirectory, footerText, accent, paymentSummary, correctionSummary).GeneratePdf(path);
+        if (path == defaultPath && !string.IsNullOrWhiteSpace(targetPath) && !Path.GetFullPath(defaultPath).Equals(Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
+            File.Copy(defaultPath, targetPath, overwrite: true);
+            path = targetPath;
+        }
         return new InvoicePdfResult(path, Path.GetFileName(path));
     }
     public async Task<InvoicePdfResult> GenerateSampleAsync(string? targetPath = null, CancellationToken cancellationToken = default)
