@@ -49,6 +49,7 @@ public sealed class PaymentJobTests
 
             await payments.RemoveDraftAllocationAsync(rest.Id);
             Assert.Equal([first.Id], (await payments.GetDraftAllocationsAsync(draft.Id)).Select(x => x.CustomerPaymentId));
+            Assert.Equal("Kwota alokacji przekracza pozostałą do zapłaty kwotę faktury.", (await Assert.ThrowsAsync<InvalidOperationException>(() => payments.AllocatePaymentToDraftAsync(draft.Id, second.Id, 150))).Message);
             await payments.ReleaseDraftAllocationsAsync(draft.Id);
             Assert.Empty(await payments.GetDraftAllocationsAsync(draft.Id));
             Assert.Equal(500m, await payments.GetAvailableAmountAsync(first.Id));

@@ -89,6 +89,7 @@ public sealed class CustomerPaymentService : ICustomerPaymentService
         if (invoice.Status != Domain.Enums.InvoiceStatus.Draft) throw new InvalidOperationException("M5 alokuje tylko do draftu.");
         if (invoice.CustomerId != payment.CustomerId) throw new InvalidOperationException("Wpłata należy do innego odbiorcy.");
         if (!string.Equals(invoice.CurrencyCode, payment.CurrencyCode, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Waluta wpłaty nie zgadza się z walutą faktury.");
+        if (payment.CancelledAtUtc is not null) throw new InvalidOperationException("Wpłata została anulowana.");
 
         var available = await GetAvailableAmountAsync(customerPaymentId, null, cancellationToken);
         var currentDraft = await DraftAppliedForInvoiceAsync(invoiceId, cancellationToken);
@@ -96,6 +97,7 @@ public sealed class CustomerPaymentService : ICustomerPaymentService
         var amount = requestedAmount ?? Math.Min(available, remaining);
         if (amount <= 0) throw new InvalidOperationException("Kwota alokacji musi być większa od zera.");
         if (amount > available) throw new InvalidOperationException("Kwota alokacji przekracza dostępną kwotę wpłaty.");
+        if (amount > remaining) throw new InvalidOperationException("Kwota alokacji przekracza pozostałą do zapłaty kwotę faktury.");
 
         var allocation = new PaymentAllocation { CustomerPaymentId = customerPaymentId, InvoiceId = invoiceId, AppliedAmount = amount, State = PaymentAllocationState.Draft };
         allocation.Validate();
