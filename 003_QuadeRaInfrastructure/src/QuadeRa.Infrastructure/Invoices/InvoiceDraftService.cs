@@ -63,7 +63,10 @@ public sealed class InvoiceDraftService(InvoiceDbContext dbContext, IConfigurati
             return invoice;
         }
         var incomingItems = invoice.Items.OrderBy(x => x.LineNumber).Select(CloneItem).ToList();
+        // Czyszczenie trackera nie może zgubić LastUsedAt odbiorcy i usługi ustawionych przed zapisem.
+        var lastUsed = dbContext.ChangeTracker.Entries().Where(x => x.Entity is Customer or ProductService && x.State == EntityState.Modified).Select(x => x.Entity).ToList();
         dbContext.ChangeTracker.Clear();
+        dbContext.UpdateRange(lastUsed);
         await using var transaction = await dbContext.Database.BeginTransactionAsync(cancellationToken);
         var existing = await dbContext.Invoices.FirstAsync(x => x.Id == invoice.Id, cancellationToken);
         if (existing.Status != InvoiceStatus.Draft) throw new InvalidOperationException("M4 zapisuje wyłącznie drafty.");
