@@ -60,7 +60,7 @@ public sealed class CatalogJobTests
     }
 
     [Fact]
-    public async Task Customer_and_register_searches_match_polish_letters_in_any_case()
+    public async Task Customer_register_and_product_searches_match_polish_letters_in_any_case()
     {
         using var app = await TestApp.StartAsync();
         var invoice = await app.IssuedInvoiceAsync(("Okno", 1, 100));
@@ -69,5 +69,7 @@ public sealed class CatalogJobTests
         Assert.Equal(invoice.CustomerId, customer.Id);
         var listed = Assert.Single(await app.RunAsync<IInvoiceRegisterService, IReadOnlyList<InvoiceRegisterItem>>(x => x.SearchAsync(new InvoiceRegisterFilter(Text: "ŻABKA ŁÓDŹ"))));
         Assert.Equal(invoice.Id, listed.Id);
+        await app.RunAsync<IProductServiceCatalog>(x => x.SaveAsync(new ProductService { Name = "Montaż", DefaultUnit = "godz." }));
+        Assert.Single(await app.RunAsync<IProductServiceCatalog, IReadOnlyList<ProductListItem>>(x => x.SearchAsync(new ProductSearchOptions("MONTAŻ"))));
     }
 }
