@@ -128,13 +128,12 @@ public sealed class InvoiceRegisterWindow : Window
     {
         using var scope=_scopeFactory.CreateScope();
         var service=scope.ServiceProvider.GetRequiredService<IInvoiceRegisterService>();
-        var selectedCustomer=_selectedCustomerFilter?.Id is null?null:_selectedCustomerFilter.Name;
-        var query=string.IsNullOrWhiteSpace(_search.Text)?selectedCustomer:_search.Text;
+        var query=_search.Text;
         var (from,to)=SelectedDateRange();
         var docType=_type.SelectedIndex switch{1=>InvoiceDocumentType.Invoice,2=>InvoiceDocumentType.Proforma,3=>InvoiceDocumentType.Correction,_=>(InvoiceDocumentType?)null};
         var paymentStatus=_paid.IsChecked==true?InvoicePaymentStatus.Paid:(InvoicePaymentStatus?)null;
-        var rows=await service.SearchAsync(new(string.IsNullOrWhiteSpace(query)?null:query,from,to,docType,paymentStatus,null,_archive.IsChecked==true,_archive.IsChecked==true,500));
-        _rows=ApplySort(rows.Where(x=>selectedCustomer is null||x.CustomerName==selectedCustomer).ToList()).ToList();
+        var rows=await service.SearchAsync(new(string.IsNullOrWhiteSpace(query)?null:query,from,to,docType,paymentStatus,null,_archive.IsChecked==true,_archive.IsChecked==true,500,_selectedCustomerFilter?.Id));
+        _rows=ApplySort(rows.ToList()).ToList();
         _list.Items.Clear(); _visibleRowGrids.Clear(); foreach(var row in _rows)_list.Items.Add(Item(row,this));
         RefreshHeader();
         ApplySelectionState();

@@ -31,6 +31,9 @@ public sealed class RegisterJobTests
         Assert.Equal([correction.Id], await Ids(new InvoiceRegisterFilter(DocumentType: InvoiceDocumentType.Correction)));
         Assert.Equal(2, (await Search(new InvoiceRegisterFilter(DocumentType: InvoiceDocumentType.Invoice))).Count);
         Assert.Equal([draft.Id], await Ids(new InvoiceRegisterFilter(Status: InvoiceStatus.Draft)));
+        var namesake = await app.DraftAsync((await app.CustomerAsync(nip: "5260001246")).Id, ("Okno", 1, 10));
+        Assert.Equal([namesake.Id], await Ids(new InvoiceRegisterFilter(CustomerId: namesake.CustomerId)));
+        await app.RunAsync<IInvoiceRegisterService>(x => x.DeleteDraftAsync(namesake.Id));
 
         await app.RunAsync<IInvoiceRegisterService>(async register =>
         {

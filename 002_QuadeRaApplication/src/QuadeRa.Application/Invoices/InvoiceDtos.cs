@@ -19,4 +19,5 @@ public sealed record InvoiceRegisterFilter(
     InvoiceStatus? Status = null,
     bool IncludeArchived = false,
     bool ArchivedOnly = false,
-    int Take = 500);
+    int Take = 500,
+    Guid? CustomerId = null);

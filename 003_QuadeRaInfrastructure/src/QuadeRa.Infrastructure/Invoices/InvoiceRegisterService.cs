@@ -18,6 +18,7 @@ public sealed class InvoiceRegisterService(InvoiceDbContext dbContext) : IInvoic
         if (filter.Status is not null) query = query.Where(x => (int)x.Status == (int)filter.Status);
         if (filter.DateFrom is not null) query = query.Where(x => x.IssueDate >= filter.DateFrom.Value);
         if (filter.DateTo is not null) query = query.Where(x => x.IssueDate <= filter.DateTo.Value);
+        if (filter.CustomerId is not null) query = query.Where(x => x.CustomerId == filter.CustomerId);
         if (!string.IsNullOrWhiteSpace(filter.Text))
         {
             var text = filter.Text.Trim().ToUpperInvariant();
