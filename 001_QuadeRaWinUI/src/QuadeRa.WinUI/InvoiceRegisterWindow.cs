@@ -465,11 +465,11 @@ public sealed class InvoiceRegisterWindow : Window
     }
     private static void AddFilter(Grid grid,FrameworkElement child,int row,int column)
     {Grid.SetRow(child,row);Grid.SetColumn(child,column);grid.Children.Add(child);}
-    private static Button ActionButton(string text,Symbol symbol,Func<Task> action)
+    private Button ActionButton(string text,Symbol symbol,Func<Task> action)
     {
         var b=new Button{MinHeight=34,Padding=new Thickness(10,4,12,4)};
         b.Content=new StackPanel{Orientation=Orientation.Horizontal,Spacing=7,Children={new SymbolIcon{Symbol=symbol},new TextBlock{Text=text}}};
-        b.Click+=async(_,_)=>{b.IsEnabled=false;try{await action();}finally{b.IsEnabled=true;}};
+        b.Click+=async(_,_)=>{b.IsEnabled=false;try{await action();}catch(Exception exception){WinUiRuntimeErrorLogger.Log(exception,text);await Message(text,exception.Message);}finally{b.IsEnabled=true;ApplySelectionState();}};
         return b;
     }
     private static Border Separator()=>new(){Width=1,Height=28,Margin=new Thickness(4,3,4,3),Background=new SolidColorBrush(Microsoft.UI.Colors.LightGray)};
