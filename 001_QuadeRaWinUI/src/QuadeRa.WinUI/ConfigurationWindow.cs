@@ -249,7 +249,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
     {
         using var scope = _scopeFactory.CreateScope();
         await scope.ServiceProvider.GetRequiredService<IConfigurationService>()
-            .SaveSettingsAsync(new(_settingsCurrency.SelectedItem?.ToString() ?? "PLN", (await scope.ServiceProvider.GetRequiredService<IConfigurationService>().GetSettingsAsync()).DefaultLanguage, (int)_settingsDueDays.Value, _settingsAskClose.IsChecked == true));
+            .SaveSettingsAsync(new(_settingsCurrency.SelectedItem?.ToString() ?? "PLN", (await scope.ServiceProvider.GetRequiredService<IConfigurationService>().GetSettingsAsync()).DefaultLanguage, (int)(double.IsNaN(_settingsDueDays.Value) ? 0 : _settingsDueDays.Value), _settingsAskClose.IsChecked == true));
         Saved("Zapisano");
     }
 

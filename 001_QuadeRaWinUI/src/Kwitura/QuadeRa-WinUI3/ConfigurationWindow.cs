@@ -202,7 +202,7 @@ public sealed partial class ConfigurationWindow : Window
         private void Refresh()
         {
             seq.Prefix = prefix.Text.Trim();
-            seq.LastNumber = (int)last.Value;
+            seq.LastNumber = (int)(double.IsNaN(last.Value) ? 0 : last.Value);
             seq.Mode = mode.SelectedItem is ComboBoxItem cb && cb.Tag is InvoiceSequenceMode m ? m : InvoiceSequenceMode.Monthly;
             preview.Text = InvoiceNumberFormatter.Preview(seq, DateOnly.FromDateTime(DateTime.Today)).NextNumber;
         }
