@@ -286,10 +286,10 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
         foreach (var button in buttons) { Detach(button); row.Children.Add(button); }
         return row;
     }
-    private static Button AsyncButton(string text, Func<Task> action)
+    private Button AsyncButton(string text, Func<Task> action)
     {
         var button = new Button { Content = text };
-        button.Click += async (_, _) => { button.IsEnabled = false; try { await action(); } finally { button.IsEnabled = true; } };
+        button.Click += async (_, _) => { button.IsEnabled = false; try { await action(); } catch (Exception ex) { WinUiRuntimeErrorLogger.Log(ex, text); Feedback(ex.Message, InfoBarSeverity.Error); } finally { button.IsEnabled = true; } };
         return button;
     }
 
