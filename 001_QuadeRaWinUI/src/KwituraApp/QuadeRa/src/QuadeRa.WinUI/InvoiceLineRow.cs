@@ -87,8 +87,8 @@ internal sealed class InvoiceLineRow : INotifyPropertyChanged
         };
         row.Description = item.DescriptionSnapshot ?? string.Empty;
         row.Unit = item.UnitSnapshot;
-        row.QuantityText = item.Quantity.ToString("N2", CultureInfo.CurrentCulture);
-        row.UnitPriceText = item.UnitPrice.ToString("N2", CultureInfo.CurrentCulture);
+        row.QuantityText = item.Quantity.ToString("N" + Math.Max(2, (int)item.Quantity.Scale), CultureInfo.CurrentCulture);
+        row.UnitPriceText = item.UnitPrice.ToString("N" + Math.Max(2, (int)item.UnitPrice.Scale), CultureInfo.CurrentCulture);
         row.Recalculate();
         return row;
     }
@@ -101,7 +101,7 @@ internal sealed class InvoiceLineRow : INotifyPropertyChanged
             NameSnapshot = Name.Trim(),
         };
         item.DescriptionSnapshot = string.IsNullOrWhiteSpace(Description) ? null : Description.Trim();
-        item.Quantity = MainPage.TryParseDecimal(QuantityText, out var q) ? q : 1m;
+        item.Quantity = MainPage.TryParseDecimal(QuantityText, out var q) ? q : 0m;
         item.UnitSnapshot = string.IsNullOrWhiteSpace(Unit) ? "szt." : Unit.Trim();
         item.UnitPrice = MainPage.TryParseDecimal(UnitPriceText, out var p) ? p : 0m;
         item.Recalculate();
