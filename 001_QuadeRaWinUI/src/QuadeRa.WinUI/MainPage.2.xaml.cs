@@ -302,7 +302,9 @@ public sealed partial class MainPage
         parsed = 0m;
         if (string.IsNullOrWhiteSpace(value)) return false;
         var text = value.Trim().Replace("\u00A0", string.Empty).Replace(" ", string.Empty);
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed)) return true;
+        // Separator tysięcy tylko obok dziesiętnego: „1,5” w kulturze angielskiej to 1,5, a nie 15.
+        var format = CultureInfo.CurrentCulture.NumberFormat;
+        if ((!text.Contains(format.NumberGroupSeparator) || text.Contains(format.NumberDecimalSeparator)) && decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out parsed)) return true;
         if (decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out parsed)) return true;
         if (decimal.TryParse(text.Replace('.', ','), NumberStyles.Number, new CultureInfo("pl-PL"), out parsed)) return true;
         return false;
