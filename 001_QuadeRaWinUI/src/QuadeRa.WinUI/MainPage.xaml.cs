@@ -209,7 +209,7 @@ public sealed partial class MainPage : Page
     private decimal GetOriginalTotal(Guid originalInvoiceId)
     {
         using var scope = Scope();
-        var original = scope.ServiceProvider.GetRequiredService<IInvoiceRegisterService>().GetAsync(originalInvoiceId).GetAwaiter().GetResult();
+        var original = Task.Run(() => scope.ServiceProvider.GetRequiredService<IInvoiceRegisterService>().GetAsync(originalInvoiceId)).GetAwaiter().GetResult();
         return original?.Total ?? 0m;
     }
 
