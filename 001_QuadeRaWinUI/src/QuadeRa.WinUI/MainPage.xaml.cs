@@ -221,10 +221,12 @@ public sealed partial class MainPage : Page
             CustomerSuggestBox.ClearValue(Control.BorderBrushProperty);
 
         using var scope = Scope();
+        var text = sender.Text;
         var options = (await scope.ServiceProvider.GetRequiredService<ICustomerService>()
-                .SearchAsync(new CustomerSearchOptions(sender.Text, false, 20)))
+                .SearchAsync(new CustomerSearchOptions(text, false, 20)))
             .Select(CustomerOption.From)
             .ToList();
+        if (sender.Text != text) return;
 
         if (!string.IsNullOrWhiteSpace(sender.Text) &&
             options.All(x => !string.Equals(x.DisplayName, sender.Text, StringComparison.OrdinalIgnoreCase)))
