@@ -316,13 +316,16 @@ public sealed class CustomerEditorWindow : Window
 
     private static void ApplyResponsive(Grid grid, bool narrow)
     {
+        // W wąskim oknie każde pole dostaje własny wiersz, w kolejności dodania, aby pary się nie nakładały.
+        int narrowRow = 0;
         foreach (FrameworkElement child in grid.Children.OfType<FrameworkElement>())
         {
-            if (child.Tag is null && Grid.GetColumnSpan(child) == 2) continue;
-            int right = child.Tag as int? ?? Grid.GetColumn(child);
-            child.Tag ??= right;
+            child.Tag ??= (Grid.GetRow(child), Grid.GetColumn(child), Grid.GetColumnSpan(child));
+            var (row, right, span) = ((int, int, int))child.Tag;
+            Grid.SetRow(child, narrow ? narrowRow++ : row);
             Grid.SetColumn(child, narrow ? 0 : right);
-            Grid.SetColumnSpan(child, narrow ? 2 : 1);
+            Grid.SetColumnSpan(child, narrow ? 2 : span);
         }
+        while (grid.RowDefinitions.Count < narrowRow) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
     }
 }
