@@ -43,7 +43,14 @@ internal static class DesktopInterop
             typeof(IDataTransferManagerInterop).GUID);
 
         Marshal.ThrowExceptionForHR(interop.GetForWindow(hwnd, ref DataTransferManagerGuid, out var abi));
-        return MarshalInspectable<DataTransferManager>.FromAbi(abi);
+        try
+        {
+            return MarshalInspectable<DataTransferManager>.FromAbi(abi);
+        }
+        finally
+        {
+            Marshal.Release(abi);
+        }
     }
 
     public static void ShowShareUiForWindow(IntPtr hwnd)
