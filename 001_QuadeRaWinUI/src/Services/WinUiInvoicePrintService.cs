@@ -47,7 +47,7 @@ public sealed class WinUiInvoicePrintService : IInvoicePrintService
                 return PrintResult.Failed(pdfPath, "Brak uchwytu okna dla drukowania.");
             }
 
-            renderedPages = await RenderPdfPagesAsync(pdfPath, cancellationToken);
+            renderedPages = await RenderPdfPagesAsync(pdfPath, renderedPages, cancellationToken);
 
             if (renderedPages.Count == 0)
             {
@@ -66,6 +66,7 @@ public sealed class WinUiInvoicePrintService : IInvoicePrintService
             document.PrinterSettings.ToPage = renderedPages.Count;
 
             var pageIndex = 0;
+            Exception? pageError = null;
 
             document.BeginPrint += (_, _) =>
             {
@@ -90,6 +91,7 @@ public sealed class WinUiInvoicePrintService : IInvoicePrintService
                 catch (Exception ex)
                 {
                     WinUiRuntimeErrorLogger.Log(ex, "ClassicPrint.PrintPage");
+                    pageError = ex;
                     e.HasMorePages = false;
                 }
             };
@@ -112,7 +114,9 @@ public sealed class WinUiInvoicePrintService : IInvoicePrintService
 
             document.Print();
 
-            return PrintResult.Printed(pdfPath);
+            return pageError is null
+                ? PrintResult.Printed(pdfPath)
+                : PrintResult.Failed(pdfPath, "Drukowanie zostało przerwane: " + pageError.Message + "\n\nPDF został zapisany.");
         }
         catch (Exception ex)
         {
@@ -134,15 +138,25 @@ public sealed class WinUiInvoicePrintService : IInvoicePrintService
                 {
                 }
             }
+
+            if (renderedPages.Count > 0)
+            {
+                try
+                {
+                    Directory.Delete(Path.GetDirectoryName(renderedPages[0])!, recursive: true);
+                }
+                catch
+                {
+                }
+            }
         }
     }
 
     private static async Task<List<string>> RenderPdfPagesAsync(
         string pdfPath,
+        List<string> output,
         CancellationToken cancellationToken)
     {
-        var output = new List<string>();
-
         var storageFile = await StorageFile
             .GetFileFromPathAsync(pdfPath)
             .AsTask(cancellationToken);
@@ -168,6 +182,8 @@ public sealed class WinUiInvoicePrintService : IInvoicePrintService
             var targetPath = Path.Combine(
                 sessionDirectory,
                 $"page-{pageIndex + 1:000}.png");
+            // Strona trafia na listę wywołującego przed zapisem, aby przerwany druk też ją usunął.
+            output.Add(targetPath);
 
             using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
 
@@ -190,8 +206,6 @@ public sealed class WinUiInvoicePrintService : IInvoicePrintService
             await using var outputFile = File.Create(targetPath);
 
             await input.CopyToAsync(outputFile, cancellationToken);
-
-            output.Add(targetPath);
         }
 
         return output;
