@@ -73,7 +73,7 @@ public sealed partial class MainPage : Page
         using var scope = Scope();
         var draftService = scope.ServiceProvider.GetRequiredService<IInvoiceDraftService>();
         _invoice = await draftService.CreateNewDraftAsync();
-        if (string.IsNullOrWhiteSpace(_invoice.InvoiceNumber)) _invoice.InvoiceNumber = $"FV/{DateTime.Today:yyyy/MM/dd}";
+        if (string.IsNullOrWhiteSpace(_invoice.InvoiceNumber)) _invoice.InvoiceNumber = $"FV/{DateTime.Today:yyyy'/'MM'/'dd}";
         _invoice.InvoiceNumber = EnsureInternalInvoiceNumber(_invoice.InvoiceNumber, null);
         _lines.Clear();
         await LoadLookupsAsync(scope.ServiceProvider);
