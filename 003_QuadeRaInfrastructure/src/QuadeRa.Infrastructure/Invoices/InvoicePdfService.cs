@@ -35,15 +35,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
         // Pełny dokument fiskalny utrwala pierwszy PDF. Kolejne eksporty tylko go kopiują,
         // dzięki czemu zmiana logo nie rozjeżdża archiwum. Plik starszy niż wystawienie (np. po przywróceniu kopii) należy do innego dokumentu.
         if (invoice.Status == InvoiceStatus.Issued && File.Exists(defaultPath) && File.GetLastWriteTimeUtc(defaultPath) >= (invoice.IssuedAt?.UtcDateTime ?? DateTime.MinValue))
-        {
-            if (!string.IsNullOrWhiteSpace(targetPath) && !Path.GetFullPath(defaultPath).Equals(Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
-                File.Copy(defaultPath, targetPath, overwrite: true);
-                return new InvoicePdfResult(targetPath, Path.GetFileName(targetPath));
-            }
-            return new InvoicePdfResult(defaultPath, Path.GetFileName(defaultPath));
-        }
+            return ExportArchived(defaultPath, targetPath);
         // Wystawiony dokument zawsze trafia najpierw do archiwum, a eksport pod inną ścieżkę jest jego kopią.
         var path = invoice.Status == InvoiceStatus.Issued ? defaultPath : targetPath ?? defaultPath;
         var company = await configuration.GetCompanyProfileAsync(cancellationToken);
@@ -52,13 +44,17 @@ public sealed class InvoicePdfService : IInvoicePdfService
         var paymentSummary = await payments.GetInvoicePaymentSummaryAsync(invoice.Id, cancellationToken);
         var correctionSummary = await GetCorrectionSummaryAsync(invoice, cancellationToken);
         new InvoicePdfDocument(invoice, company, paths.RootDirectory, footerText, accent, paymentSummary, correctionSummary).GeneratePdf(path);
-        if (path == defaultPath && !string.IsNullOrWhiteSpace(targetPath) && !Path.GetFullPath(defaultPath).Equals(Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
+        return path == defaultPath ? ExportArchived(defaultPath, targetPath) : new InvoicePdfResult(path, Path.GetFileName(path));
+    }
+    private static InvoicePdfResult ExportArchived(string defaultPath, string? targetPath)
+    {
+        if (!string.IsNullOrWhiteSpace(targetPath) && !Path.GetFullPath(defaultPath).Equals(Path.GetFullPath(targetPath), StringComparison.OrdinalIgnoreCase))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
             File.Copy(defaultPath, targetPath, overwrite: true);
-            path = targetPath;
+            return new InvoicePdfResult(targetPath, Path.GetFileName(targetPath));
         }
-        return new InvoicePdfResult(path, Path.GetFileName(path));
+        return new InvoicePdfResult(defaultPath, Path.GetFileName(defaultPath));
     }
     public async Task<InvoicePdfResult> GenerateSampleAsync(string? targetPath = null, CancellationToken cancellationToken = default)
     {
