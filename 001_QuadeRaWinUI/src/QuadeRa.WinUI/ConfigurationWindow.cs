@@ -352,5 +352,5 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
         _ => account.Label
     };
 
-    private static QuadeRa.Domain.Entities.PaymentAccount Copy(QuadeRa.Domain.Entities.PaymentAccount a) => new() { Id = a.Id, CreatedAt = a.CreatedAt, Type = a.Type, Label = a.Label, BankName = a.BankName, Iban = a.Iban, NormalizedIban = a.NormalizedIban, Bic = a.Bic, CurrencyCode = a.CurrencyCode, PhoneNumber = a.PhoneNumber, AccountEmail = a.AccountEmail, IsDefault = a.IsDefault, IsActive = a.IsActive };
+    private static QuadeRa.Domain.Entities.PaymentAccount Copy(QuadeRa.Domain.Entities.PaymentAccount a) => new() { Id = a.Id, CreatedAt = a.CreatedAt, Type = a.Type, Label = a.Label, BankName = a.BankName, Iban = a.Iban, NormalizedIban = a.NormalizedIban, Bic = a.Bic, CurrencyCode = a.CurrencyCode, PhoneNumber = a.PhoneNumber, AccountEmail = a.AccountEmail, Description = a.Description, IsDefault = a.IsDefault, IsActive = a.IsActive };
 }

@@ -57,7 +57,7 @@ public sealed class ConfigurationJobTests
     {
         using var app = await TestApp.StartAsync();
         var first = new PaymentAccount { Type = PaymentAccountType.Bank, Label = "Główny", Iban = Seed.Iban, IsDefault = true };
-        var nrb = new PaymentAccount { Type = PaymentAccountType.Bank, Label = "Euro", Iban = "61 1090 1014 0000 0712 1981 2874", CurrencyCode = "eur", IsDefault = true };
+        var nrb = new PaymentAccount { Type = PaymentAccountType.Bank, Label = "Euro", Iban = "61 1090 1014 0000 0712 1981 2874", CurrencyCode = "eur", Description = "Konto walutowe", IsDefault = true };
         await app.RunAsync<IConfigurationService>(async config =>
         {
             await config.SavePaymentAccountAsync(first);
@@ -78,7 +78,7 @@ public sealed class ConfigurationJobTests
             Assert.Equal(5, accounts.Count);
             Assert.Equal(["BLIK", "Rachunek główny"], accounts.Where(x => x.IsDefault).Select(x => x.Label).Order());
             var euro = await config.GetPaymentAccountByIdAsync(nrb.Id);
-            Assert.Equal((PaymentAccountType.Bank, "PL61109010140000071219812874", "EUR"), (euro!.Type, euro.NormalizedIban, euro.CurrencyCode));
+            Assert.Equal((PaymentAccountType.Bank, "PL61109010140000071219812874", "EUR", "Konto walutowe"), (euro!.Type, euro.NormalizedIban, euro.CurrencyCode, euro.Description));
 
             await config.DeletePaymentAccountAsync(nrb.Id);
             Assert.False((await config.GetPaymentAccountByIdAsync(nrb.Id))!.IsActive);

@@ -40,7 +40,7 @@ public sealed partial class ConfigurationWindow : Window
         var email = Box("E-mail PayPal *");
         email.Text = account.AccountEmail ?? string.Empty;
         var description = Box("Opis");
-        description.Text = account.Label;
+        description.Text = account.Description ?? account.Label;
         var currency = Combo("Waluta *", CurrencyCatalog.Common);
         currency.SelectedItem = CurrencyCatalog.Common.FirstOrDefault(value => string.Equals(value, account.CurrencyCode, StringComparison.OrdinalIgnoreCase)) ?? "PLN";
         var def = new CheckBox { Content = "Domyślny", IsChecked = account.IsDefault };
@@ -101,6 +101,7 @@ public sealed partial class ConfigurationWindow : Window
             account.CurrencyCode = candidate.CurrencyCode;
             account.IsDefault = candidate.IsDefault;
             account.IsActive = candidate.IsActive;
+            account.Description = Empty(description.Text);
         };
         return await dialog.ShowAsync() == ContentDialogResult.Primary ? account : null;
     }

@@ -23,6 +23,8 @@ public sealed class PaymentAccount : Entity
 
     public string? AccountEmail { get; set; }
 
+    public string? Description { get; set; }
+
     public bool IsDefault { get; set; }
 
     public bool IsActive { get; set; } = true;

@@ -487,6 +487,9 @@ namespace QuadeRa.Infrastructure.Persistence.Migrations
                         .IsRequired()
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("Iban")
                         .HasColumnType("TEXT");
 
