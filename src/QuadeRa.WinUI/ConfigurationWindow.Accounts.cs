@@ -18,7 +18,7 @@ public sealed partial class ConfigurationWindow : Window
 {
     private ListViewItem CreateAccountItem(PaymentAccount account)
     {
-        var icon = new SymbolIcon { Symbol = account.Type == PaymentAccountType.Bank ? global::Microsoft.UI.Xaml.Controls.Symbol.Library : account.Type == PaymentAccountType.Blik ? global::Microsoft.UI.Xaml.Controls.Symbol.Phone : account.Type == PaymentAccountType.PayPal ? global::Microsoft.UI.Xaml.Controls.Symbol.Mail : global::Microsoft.UI.Xaml.Controls.Symbol.ContactInfo };
+        var icon = new SymbolIcon { Symbol = account.Type == PaymentAccountType.Bank ? Symbol.Library : account.Type == PaymentAccountType.Blik ? Symbol.Phone : account.Type == PaymentAccountType.PayPal ? Symbol.Mail : Symbol.ContactInfo };
         var title = new TextBlock { Text = string.IsNullOrWhiteSpace(account.Label) ? "(bez nazwy)" : account.Label, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
         var detail = new TextBlock { Text = PaymentAccountTypeName(account.Type) + " · " + AccountData(account), Opacity = .72, TextTrimming = TextTrimming.CharacterEllipsis };
         var flags = new TextBlock { Text = (account.CurrencyCode ?? "PLN") + " · " + (account.IsDefault ? "Domyślny" : "Nie domyślny") + " · " + (account.IsActive ? "Aktywny" : "Nieaktywny"), Opacity = .62, FontSize = 12 };
@@ -49,7 +49,7 @@ public sealed partial class ConfigurationWindow : Window
 
     private void ShowAccountPlaceholder(string text = "Wybierz rachunek z listy.")
     {
-        _accountEditorHost.Content = new Border { Padding = new Thickness(18), BorderThickness = new Thickness(1), BorderBrush = Application.Current.Resources["CardStrokeColorDefaultBrush"] as Microsoft.UI.Xaml.Media.Brush, Child = new TextBlock { Text = text, Opacity = .72 } };
+        _accountEditorHost.Content = new Border { Padding = new Thickness(18), BorderThickness = new Thickness(1), BorderBrush = Application.Current.Resources["CardStrokeColorDefaultBrush"] as Brush, Child = new TextBlock { Text = text, Opacity = .72 } };
     }
 
     private async Task AddAccountAsync()

@@ -8,7 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace RenveDex;
 
-public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
+public sealed partial class ConfigurationWindow : Window
 {
     private static Windows.UI.Color ParseColor(string value, Windows.UI.Color fallback)
     {
@@ -50,7 +50,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
 
     private static QuadeRa.Domain.Entities.PaymentAccount BuildPaymentAccountCandidate(
         QuadeRa.Domain.Entities.PaymentAccount source,
-        QuadeRa.Domain.Enums.PaymentAccountType type,
+        PaymentAccountType type,
         string label,
         string iban,
         string phone,
@@ -65,10 +65,10 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
             UpdatedAt = source.UpdatedAt,
             Type = type,
             Label = label.Trim(),
-            Iban = type == QuadeRa.Domain.Enums.PaymentAccountType.Bank ? PaymentAccountValidator.NormalizeIbanOrNrb(iban) : null,
-            NormalizedIban = type == QuadeRa.Domain.Enums.PaymentAccountType.Bank ? PaymentAccountValidator.NormalizeIbanOrNrb(iban) : null,
-            PhoneNumber = type == QuadeRa.Domain.Enums.PaymentAccountType.Blik ? PaymentAccountValidator.NormalizeBlikIdentifier(phone) : null,
-            AccountEmail = type == QuadeRa.Domain.Enums.PaymentAccountType.PayPal ? Empty(email) : null,
+            Iban = type == PaymentAccountType.Bank ? PaymentAccountValidator.NormalizeIbanOrNrb(iban) : null,
+            NormalizedIban = type == PaymentAccountType.Bank ? PaymentAccountValidator.NormalizeIbanOrNrb(iban) : null,
+            PhoneNumber = type == PaymentAccountType.Blik ? PaymentAccountValidator.NormalizeBlikIdentifier(phone) : null,
+            AccountEmail = type == PaymentAccountType.PayPal ? Empty(email) : null,
             CurrencyCode = currency ?? "PLN",
             IsDefault = isDefault,
             IsActive = isActive
@@ -89,7 +89,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
 
     private static void MarkAccountField(string field, TextBox label, TextBox iban, TextBox phone, TextBox email)
     {
-        var brush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.Firebrick);
+        var brush = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.Firebrick);
         TextBox selected = field switch
         {
             "Iban" => iban,
@@ -153,7 +153,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
 
     private static void NormalizeAccountFieldsForEdit(QuadeRa.Domain.Entities.PaymentAccount account)
     {
-        if (account.Type == QuadeRa.Domain.Enums.PaymentAccountType.Blik &&
+        if (account.Type == PaymentAccountType.Blik &&
             string.IsNullOrWhiteSpace(account.PhoneNumber) &&
             LooksLikeBlikAlias(account.Iban))
         {
@@ -162,7 +162,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
             account.NormalizedIban = null;
         }
 
-        if (account.Type == QuadeRa.Domain.Enums.PaymentAccountType.PayPal &&
+        if (account.Type == PaymentAccountType.PayPal &&
             string.IsNullOrWhiteSpace(account.AccountEmail) &&
             LooksLikeEmail(account.Iban))
         {
@@ -297,7 +297,7 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
     {
         Height = 1,
         Margin = new Thickness(0, 8, 0, 8),
-        Background = Microsoft.UI.Xaml.Application.Current.Resources["CardStrokeColorDefaultBrush"] as Microsoft.UI.Xaml.Media.Brush
+        Background = Application.Current.Resources["CardStrokeColorDefaultBrush"] as Microsoft.UI.Xaml.Media.Brush
     };
 
     private static TextBox Box(string header) => new() { Header = header, HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -326,29 +326,29 @@ public sealed partial class ConfigurationWindow : Microsoft.UI.Xaml.Window
         else if (fe.Parent is ContentControl content && content.Content == element) content.Content = null;
         else if (fe.Parent is ScrollViewer scroll && scroll.Content == element) scroll.Content = null;
     }
-    private static string PaymentMethodName(QuadeRa.Domain.Enums.PaymentMethodType type) => type switch
+    private static string PaymentMethodName(PaymentMethodType type) => type switch
     {
-        QuadeRa.Domain.Enums.PaymentMethodType.BankTransfer => "Przelew",
-        QuadeRa.Domain.Enums.PaymentMethodType.Cash => "Gotówka",
-        QuadeRa.Domain.Enums.PaymentMethodType.Blik => "BLIK",
-        QuadeRa.Domain.Enums.PaymentMethodType.PayPal => "PayPal",
-        QuadeRa.Domain.Enums.PaymentMethodType.Card => "Karta",
+        PaymentMethodType.BankTransfer => "Przelew",
+        PaymentMethodType.Cash => "Gotówka",
+        PaymentMethodType.Blik => "BLIK",
+        PaymentMethodType.PayPal => "PayPal",
+        PaymentMethodType.Card => "Karta",
         _ => "Inna"
     };
 
-    private static string PaymentAccountTypeName(QuadeRa.Domain.Enums.PaymentAccountType type) => type switch
+    private static string PaymentAccountTypeName(PaymentAccountType type) => type switch
     {
-        QuadeRa.Domain.Enums.PaymentAccountType.Bank => "Bank",
-        QuadeRa.Domain.Enums.PaymentAccountType.Blik => "BLIK",
-        QuadeRa.Domain.Enums.PaymentAccountType.PayPal => "PayPal",
+        PaymentAccountType.Bank => "Bank",
+        PaymentAccountType.Blik => "BLIK",
+        PaymentAccountType.PayPal => "PayPal",
         _ => "Inny"
     };
 
     private static string AccountData(QuadeRa.Domain.Entities.PaymentAccount account) => account.Type switch
     {
-        QuadeRa.Domain.Enums.PaymentAccountType.Bank => account.Iban ?? string.Empty,
-        QuadeRa.Domain.Enums.PaymentAccountType.Blik => account.PhoneNumber ?? string.Empty,
-        QuadeRa.Domain.Enums.PaymentAccountType.PayPal => account.AccountEmail ?? string.Empty,
+        PaymentAccountType.Bank => account.Iban ?? string.Empty,
+        PaymentAccountType.Blik => account.PhoneNumber ?? string.Empty,
+        PaymentAccountType.PayPal => account.AccountEmail ?? string.Empty,
         _ => account.Label
     };
 

@@ -58,7 +58,7 @@ public sealed partial class ConfigurationWindow : Window
 
     private void OnAppearanceCheckChanged(object sender, SelectionChangedEventArgs e) => ScheduleAppearancePreview();
 
-    private void OnCountryChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e) => UpdateCountryLabels();
+    private void OnCountryChanged(object sender, SelectionChangedEventArgs e) => UpdateCountryLabels();
 
     private void Help(object s, RoutedEventArgs e) => SelectSection(HelpSection);
 
@@ -147,7 +147,7 @@ public sealed partial class ConfigurationWindow : Window
         await RemoveAccountByIdAsync(account.Id);
     }
 
-    private async Task ApplyAccountTypeAndSaveAsync(AccountDetailsControl c)
+    private async Task SaveAccountDetailsAsync(AccountDetailsControl c)
     {
         ClearAccountFieldErrors(c.name, c.number, c.phone, c.email);
         c.error.Visibility = Visibility.Collapsed;
@@ -259,7 +259,7 @@ public sealed partial class ConfigurationWindow : Window
         public void OnCountryChanged(object sender, SelectionChangedEventArgs e) =>
             number.Header = (country.SelectedItem?.ToString() ?? "Polska") == "Polska" ? "Numer rachunku (NRB / IBAN) *" : "IBAN *";
 
-        public Task SaveAsync() => owner.ApplyAccountTypeAndSaveAsync(this);
+        public Task SaveAsync() => owner.SaveAccountDetailsAsync(this);
 
         public Task RemoveAsync() => owner.RemoveSelectedAccountAsync(account, isNew);
 

@@ -136,9 +136,9 @@ public sealed partial class ConfigurationWindow : Window
         prefix.Text = seq.Prefix;
         var last = new NumberBox { Header = "Ostatni numer", Value = seq.LastNumber, Minimum = 0 };
         var preview = new TextBlock { Text = InvoiceNumberFormatter.Preview(seq, DateOnly.FromDateTime(DateTime.Today)).NextNumber, FontWeight = FontWeights.SemiBold };
-        prefix.TextChanged += (_, __) => { seq.Prefix = prefix.Text; preview.Text = InvoiceNumberFormatter.Preview(seq, DateOnly.FromDateTime(DateTime.Today)).NextNumber; };
+        prefix.TextChanged += (_, _) => { seq.Prefix = prefix.Text; preview.Text = InvoiceNumberFormatter.Preview(seq, DateOnly.FromDateTime(DateTime.Today)).NextNumber; };
         last.ValueChanged += (_, e) => { seq.LastNumber = (int)(double.IsNaN(e.NewValue) ? 0 : e.NewValue); preview.Text = InvoiceNumberFormatter.Preview(seq, DateOnly.FromDateTime(DateTime.Today)).NextNumber; };
-        mode.SelectionChanged += (_, __) => { if (mode.SelectedItem is ComboBoxItem x && x.Tag is InvoiceSequenceMode m) seq.Mode = m; preview.Text = InvoiceNumberFormatter.Preview(seq, DateOnly.FromDateTime(DateTime.Today)).NextNumber; };
+        mode.SelectionChanged += (_, _) => { if (mode.SelectedItem is ComboBoxItem x && x.Tag is InvoiceSequenceMode m) seq.Mode = m; preview.Text = InvoiceNumberFormatter.Preview(seq, DateOnly.FromDateTime(DateTime.Today)).NextNumber; };
         return Form(new TextBlock { Text = title, FontSize = 18, FontWeight = FontWeights.SemiBold }, mode, prefix, last, new TextBlock { Text = "Preview" }, preview);
     }
 

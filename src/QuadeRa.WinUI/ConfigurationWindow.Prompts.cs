@@ -115,8 +115,7 @@ public sealed partial class ConfigurationWindow : Window
             return;
 
         using var scope = _scopeFactory.CreateScope();
-        var company = _company!;
-        company.LogoPath = await scope.ServiceProvider.GetRequiredService<ILogoStorageService>().ImportLogoAsync(file.Path);
+        _company.LogoPath = await scope.ServiceProvider.GetRequiredService<ILogoStorageService>().ImportLogoAsync(file.Path);
         LoadLogoPreview();
         await SaveCompanyAsync();
     }

@@ -92,9 +92,9 @@ public sealed partial class ConfigurationWindow : Window
             var file = await StorageFile.GetFileFromPathAsync(pdf.FilePath);
             var document = await PdfDocument.LoadFromFileAsync(file);
             using var stream = new InMemoryRandomAccessStream();
-            using var page = document.GetPage(0u);
+            using var page = document.GetPage(0);
             await page.RenderToStreamAsync(stream);
-            stream.Seek(0uL);
+            stream.Seek(0);
             var bitmap = new BitmapImage();
             await bitmap.SetSourceAsync(stream);
             _appearancePreviewImage.Source = bitmap;
@@ -103,15 +103,15 @@ public sealed partial class ConfigurationWindow : Window
         {
             _appearancePreview.Child = new StackPanel
             {
-                Spacing = 12.0,
+                Spacing = 12,
                 VerticalAlignment = VerticalAlignment.Center,
                 Children =
                 {
                     new SymbolIcon
                     {
-                        Symbol = (Symbol)0xE295,
-                        Width = 28.0,
-                        Height = 28.0,
+                        Symbol = Symbol.Preview,
+                        Width = 28,
+                        Height = 28,
                         Opacity = 0.72
                     },
                     new TextBlock

@@ -110,7 +110,7 @@ public sealed partial class ConfigurationWindow : Window
         Content = _nav;
 
         _nav.Content = Scroll(Form([_feedback, _sectionHost]));
-        var requestedSection = string.IsNullOrWhiteSpace(section) ? "Ogólne" : section!;
+        var requestedSection = string.IsNullOrWhiteSpace(section) ? "Ogólne" : section;
         _nav.SelectedItem = _items.TryGetValue(requestedSection, out var requestedItem) ? requestedItem : _items["Ogólne"];
         LoadAsync();
     }

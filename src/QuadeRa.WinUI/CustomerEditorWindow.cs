@@ -25,12 +25,12 @@ public sealed class CustomerEditorWindow : Window
     private readonly TextBox _regon = Box("REGON / Company number");
     private readonly TextBox _phone = Box("Telefon");
     private readonly TextBox _email = Box("E-mail");
-    private readonly Microsoft.Extensions.DependencyInjection.IServiceScopeFactory? _scopeFactory;
+    private readonly IServiceScopeFactory? _scopeFactory;
     private readonly Dictionary<Control, TextBlock> _inlineErrors = [];
     private Button? _nipLookupButton;
     private readonly TextBlock _error = new() { Foreground = new SolidColorBrush(Colors.Firebrick), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
 
-    public CustomerEditorWindow(Microsoft.Extensions.DependencyInjection.IServiceScopeFactory? scopeFactory = null, string? initialName = null)
+    public CustomerEditorWindow(IServiceScopeFactory? scopeFactory = null, string? initialName = null)
     {
         _scopeFactory = scopeFactory;
         Title = "Nowy odbiorca";
@@ -243,7 +243,7 @@ public sealed class CustomerEditorWindow : Window
             return;
         }
         CountryOption country = _country.SelectedItem as CountryOption ?? CountryCatalog.All[0];
-        using Microsoft.Extensions.DependencyInjection.IServiceScope scope = _scopeFactory.CreateScope();
+        using IServiceScope scope = _scopeFactory.CreateScope();
         CompanyLookupResult result = await scope.ServiceProvider.GetRequiredService<ICompanyLookupService>().LookupAsync(new CompanyLookupRequest(
             country.Code,
             nip,
@@ -321,9 +321,9 @@ public sealed class CustomerEditorWindow : Window
         foreach (FrameworkElement child in grid.Children.OfType<FrameworkElement>())
         {
             child.Tag ??= (Grid.GetRow(child), Grid.GetColumn(child), Grid.GetColumnSpan(child));
-            var (row, right, span) = ((int, int, int))child.Tag;
+            var (row, column, span) = ((int, int, int))child.Tag;
             Grid.SetRow(child, narrow ? narrowRow++ : row);
-            Grid.SetColumn(child, narrow ? 0 : right);
+            Grid.SetColumn(child, narrow ? 0 : column);
             Grid.SetColumnSpan(child, narrow ? 2 : span);
         }
         while (grid.RowDefinitions.Count < narrowRow) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

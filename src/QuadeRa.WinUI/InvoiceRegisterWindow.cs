@@ -195,7 +195,7 @@ public sealed class InvoiceRegisterWindow : Window
             _=>(null,null)
         };
     }
-    private void ApplyPeriodVisibility(){var own=_period.SelectedIndex==5;_from.Visibility=own?Visibility.Visible:Visibility.Collapsed;_to.Visibility=own?Visibility.Visible:Visibility.Collapsed;}
+    private void ApplyPeriodVisibility(){var customRange=_period.SelectedIndex==5;_from.Visibility=customRange?Visibility.Visible:Visibility.Collapsed;_to.Visibility=customRange?Visibility.Visible:Visibility.Collapsed;}
     private async Task OpenAsync()
     {
         if((_list.SelectedItem as ListViewItem)?.Tag is not InvoiceRegisterItem row)return;
@@ -230,7 +230,7 @@ public sealed class InvoiceRegisterWindow : Window
         var updated=row with { PaymentStatus=status };
         var index=_rows.FindIndex(x=>x.Id==row.Id);if(index>=0)_rows[index]=updated;
         item.Tag=updated;
-        item.Content=Row(new(){Display(updated.InvoiceNumber),Type(updated.DocumentType),updated.CustomerName??"bez odbiorcy",updated.IssueDate.ToString("dd.MM.yyyy"),updated.PaymentDueDate?.ToString("dd.MM.yyyy")??"",updated.Total.ToString("N2"),updated.CurrencyCode,updated.PaymentStatus==InvoicePaymentStatus.Paid?"Tak":"Nie",StatusText(updated)},false,updated);
+        item.Content=Row(new(){Display(updated.InvoiceNumber),DocumentTypeText(updated.DocumentType),updated.CustomerName??"bez odbiorcy",updated.IssueDate.ToString("dd.MM.yyyy"),updated.PaymentDueDate?.ToString("dd.MM.yyyy")??"",updated.Total.ToString("N2"),updated.CurrencyCode,updated.PaymentStatus==InvoicePaymentStatus.Paid?"Tak":"Nie",StatusText(updated)},false,updated);
         item.ContextFlyout=RowMenu(updated);
         _list.SelectedItem=item;
         ApplySelectionState();
@@ -314,7 +314,7 @@ public sealed class InvoiceRegisterWindow : Window
     {
         // The visible row intentionally uses exactly the same column collection as
         // the header.
-        var item=new ListViewItem{Content=owner.Row(new(){Display(row.InvoiceNumber),Type(row.DocumentType),row.CustomerName??"bez odbiorcy",row.IssueDate.ToString("dd.MM.yyyy"),row.PaymentDueDate?.ToString("dd.MM.yyyy")??"",row.Total.ToString("N2"),row.CurrencyCode,row.PaymentStatus==InvoicePaymentStatus.Paid?"Tak":"Nie",StatusText(row)},false,row),Tag=row,HorizontalContentAlignment=HorizontalAlignment.Stretch};
+        var item=new ListViewItem{Content=owner.Row(new(){Display(row.InvoiceNumber),DocumentTypeText(row.DocumentType),row.CustomerName??"bez odbiorcy",row.IssueDate.ToString("dd.MM.yyyy"),row.PaymentDueDate?.ToString("dd.MM.yyyy")??"",row.Total.ToString("N2"),row.CurrencyCode,row.PaymentStatus==InvoicePaymentStatus.Paid?"Tak":"Nie",StatusText(row)},false,row),Tag=row,HorizontalContentAlignment=HorizontalAlignment.Stretch};
         item.ContextFlyout=owner.RowMenu(row);
         return item;
     }
@@ -341,7 +341,7 @@ public sealed class InvoiceRegisterWindow : Window
     private Grid Row(List<string> values,bool header,InvoiceRegisterItem? row=null)
     {
         // Must reserve the same first column width as visible status-stripe rows.
-        var g=new Grid{ColumnSpacing=12,Padding=new Thickness(6,header?8:6,6,header?8:6),Background=header?new SolidColorBrush(Microsoft.UI.Colors.Gainsboro):null,HorizontalAlignment=HorizontalAlignment.Stretch};
+        var g=new Grid{ColumnSpacing=12,Padding=new Thickness(6,header?8:6,6,header?8:6),Background=header?new SolidColorBrush(Colors.Gainsboro):null,HorizontalAlignment=HorizontalAlignment.Stretch};
         g.ColumnDefinitions.Add(new(){Width=new GridLength(4),MinWidth=0});
         // Header and every visible row must use the same column footprint so that
         // resizing a divider moves content between neighbouring columns only.
@@ -392,7 +392,7 @@ public sealed class InvoiceRegisterWindow : Window
     private IEnumerable<InvoiceRegisterItem> ApplySort(IEnumerable<InvoiceRegisterItem> source) => _sortColumn switch
     {
         SortColumn.Number=>Order(source,x=>InvoiceNumberSortKey(x.InvoiceNumber)).ThenBy(x=>Display(x.InvoiceNumber)),
-        SortColumn.Type=>Order(source,x=>Type(x.DocumentType)).ThenByDescending(x=>x.IssueDate),
+        SortColumn.Type=>Order(source,x=>DocumentTypeText(x.DocumentType)).ThenByDescending(x=>x.IssueDate),
         SortColumn.Customer=>Order(source,x=>x.CustomerName??string.Empty).ThenByDescending(x=>x.IssueDate),
         SortColumn.IssueDate=>Order(source,x=>x.IssueDate).ThenByDirectional(x=>InvoiceNumberSortKey(x.InvoiceNumber),_sortDirection==SortDirection.Descending),
         SortColumn.DueDate=>Order(source,x=>x.PaymentDueDate??DateOnly.MinValue).ThenByDirectional(x=>InvoiceNumberSortKey(x.InvoiceNumber),_sortDirection==SortDirection.Descending),
@@ -472,8 +472,8 @@ public sealed class InvoiceRegisterWindow : Window
         b.Click+=async(_,_)=>{b.IsEnabled=false;try{await action();}catch(Exception exception){WinUiRuntimeErrorLogger.Log(exception,text);await Message(text,exception.Message);}finally{b.IsEnabled=true;ApplySelectionState();}};
         return b;
     }
-    private static Border Separator()=>new(){Width=1,Height=28,Margin=new Thickness(4,3,4,3),Background=new SolidColorBrush(Microsoft.UI.Colors.LightGray)};
-    private static string Type(InvoiceDocumentType type)=>type==InvoiceDocumentType.Proforma?"Proforma":type==InvoiceDocumentType.Correction?"Korekta":"Faktura";
+    private static Border Separator()=>new(){Width=1,Height=28,Margin=new Thickness(4,3,4,3),Background=new SolidColorBrush(Colors.LightGray)};
+    private static string DocumentTypeText(InvoiceDocumentType type)=>type==InvoiceDocumentType.Proforma?"Proforma":type==InvoiceDocumentType.Correction?"Korekta":"Faktura";
     private static string StatusText(InvoiceRegisterItem row)
     {
         if(row.IsArchived)return "Archiwum";
@@ -486,11 +486,11 @@ public sealed class InvoiceRegisterWindow : Window
     {
         var color=StatusText(row) switch
         {
-            "Zapłacona"=>Microsoft.UI.Colors.ForestGreen,
-            "Oczekuje na płatność"=>Microsoft.UI.Colors.DarkGoldenrod,
-            "Po terminie"=>Microsoft.UI.Colors.Firebrick,
-            "Archiwum"=>Microsoft.UI.Colors.DarkGray,
-            _=>Microsoft.UI.Colors.Gray
+            "Zapłacona"=>Colors.ForestGreen,
+            "Oczekuje na płatność"=>Colors.DarkGoldenrod,
+            "Po terminie"=>Colors.Firebrick,
+            "Archiwum"=>Colors.DarkGray,
+            _=>Colors.Gray
         };
         return new SolidColorBrush(color);
     }

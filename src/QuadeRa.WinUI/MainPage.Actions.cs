@@ -232,8 +232,7 @@ public sealed partial class MainPage
 
         using var scope = Scope();
         var correctionService = scope.ServiceProvider.GetRequiredService<IInvoiceCorrectionService>();
-        var draft = await correctionService.CreateCorrectionDraftAsync(_invoice.Id);
-        _invoice = draft;
+        _invoice = await correctionService.CreateCorrectionDraftAsync(_invoice.Id);
         await LoadLookupsAsync(scope.ServiceProvider);
         LoadInvoiceToUi();
         UpdateDocumentState();
@@ -291,7 +290,6 @@ public sealed partial class MainPage
         }
 
         Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _lastPdfPath + "\"") { UseShellExecute = true });
-        await Task.CompletedTask;
     }
 
     private async Task PrintAsync()

@@ -21,26 +21,26 @@ public sealed partial class MainPage : Page
     private Invoice _invoice = new();
     private IServiceScopeFactory _scopeFactory = null!;
     private ConfigurationWindowManager _configurationWindowManager = null!;
-    private List<MainPage.CustomerOption> _customerOptions = [];
-    private List<MainPage.PaymentMethodOption> _paymentMethodOptions = [];
-    private List<MainPage.PaymentAccountOption> _paymentAccountOptions = [];
+    private List<CustomerOption> _customerOptions = [];
+    private List<PaymentMethodOption> _paymentMethodOptions = [];
+    private List<PaymentAccountOption> _paymentAccountOptions = [];
     private Guid? _selectedCustomerId;
     private bool _loadingUi;
     private string? _lastPdfPath;
     private string _lastCustomerCountryCode = "PL";
     private bool _contentDialogOpen;
     private bool _suppressCustomerCountryChange;
-    private MainPage.CompanyLookupSource _customerLookupSource;
+    private CompanyLookupSource _customerLookupSource;
     private bool _mfCountryMismatchAccepted;
     private bool _printInProgress;
-    private QuadeRa.Application.Payments.InvoicePaymentSummary _paymentSummary;
+    private InvoicePaymentSummary _paymentSummary;
 
     public MainPage()
     {
         InitializeComponent();
         LinesList.ItemsSource = _lines;
-        foreach (var currency in QuadeRa.Application.Configuration.CurrencyCatalog.Common) CurrencyBox.Items.Add(currency);
-        foreach (var country in QuadeRa.Application.Configuration.CountryCatalog.All) CustomerCountryBox.Items.Add(country);
+        foreach (var currency in CurrencyCatalog.Common) CurrencyBox.Items.Add(currency);
+        foreach (var country in CountryCatalog.All) CustomerCountryBox.Items.Add(country);
         Loaded += (_, _) => ApplyResponsiveLayout(ActualWidth);
         SizeChanged += (_, args) => ApplyResponsiveLayout(args.NewSize.Width);
     }
@@ -88,19 +88,19 @@ public sealed partial class MainPage : Page
         _loadingUi = true;
         var customerService = provider.GetRequiredService<ICustomerService>();
         var customers = await customerService.SearchAsync(new CustomerSearchOptions(null, false, 200));
-        _customerOptions = customers.Select(MainPage.CustomerOption.From).ToList();
+        _customerOptions = customers.Select(CustomerOption.From).ToList();
         CustomerSuggestBox.ItemsSource = _customerOptions;
 
         var config = provider.GetRequiredService<IConfigurationService>();
         var methods = await config.GetPaymentMethodsAsync();
-        _paymentMethodOptions = methods.Where(x => x.IsActive).Select(MainPage.PaymentMethodOption.From).ToList();
+        _paymentMethodOptions = methods.Where(x => x.IsActive).Select(PaymentMethodOption.From).ToList();
         PaymentMethodBox.ItemsSource = _paymentMethodOptions;
-        PaymentMethodBox.DisplayMemberPath = nameof(MainPage.PaymentMethodOption.DisplayName);
+        PaymentMethodBox.DisplayMemberPath = nameof(PaymentMethodOption.DisplayName);
         PaymentMethodList.ItemsSource = _paymentMethodOptions;
         var accounts = await config.GetPaymentAccountsAsync();
-        _paymentAccountOptions = accounts.Where(x => x.IsActive).Select(MainPage.PaymentAccountOption.From).ToList();
+        _paymentAccountOptions = accounts.Where(x => x.IsActive).Select(PaymentAccountOption.From).ToList();
         RefreshAccountChoices();
-        PaymentAccountBox.DisplayMemberPath = nameof(MainPage.PaymentAccountOption.DisplayName);
+        PaymentAccountBox.DisplayMemberPath = nameof(PaymentAccountOption.DisplayName);
         SelectPaymentMethod(_invoice.PaymentMethodId);
         SelectPaymentAccount(_invoice.PaymentAccountId);
         _loadingUi = false;

@@ -22,7 +22,7 @@ public sealed partial class MainPage
         if (!_invoice.CustomerId.HasValue && _invoice.CustomerSnapshot == null) issues.Add("Wybierz odbiorcę.");
         if (string.IsNullOrWhiteSpace(_invoice.CurrencyCode)) issues.Add("Waluta jest wymagana.");
         if (!_invoice.PaymentDueDate.HasValue) issues.Add("Termin płatności jest wymagany.");
-        if (!QuadeRa.Application.Customers.CustomerValidator.IsValidOptionalEmail(CustomerEmailBox.Text)) issues.Add("Podaj poprawny adres e-mail lub pozostaw pole puste.");
+        if (!CustomerValidator.IsValidOptionalEmail(CustomerEmailBox.Text)) issues.Add("Podaj poprawny adres e-mail lub pozostaw pole puste.");
         if (_invoice.DocumentType == InvoiceDocumentType.Correction)
         {
             if (!_invoice.OriginalInvoiceId.HasValue) issues.Add("Korekta musi być powiązana z fakturą pierwotną.");
@@ -126,7 +126,7 @@ public sealed partial class MainPage
         await RunAsync("zapis danych odbiorcy", async () =>
         {
             if (string.IsNullOrWhiteSpace(CustomerNameBox.Text)) throw new InvalidOperationException("Nazwa odbiorcy jest wymagana.");
-            if (!QuadeRa.Application.Customers.CustomerValidator.IsValidOptionalEmail(CustomerEmailBox.Text)) throw new InvalidOperationException("Podaj poprawny adres e-mail lub pozostaw pole puste.");
+            if (!CustomerValidator.IsValidOptionalEmail(CustomerEmailBox.Text)) throw new InvalidOperationException("Podaj poprawny adres e-mail lub pozostaw pole puste.");
             using var scope = Scope();
             var country = CustomerCountryBox.SelectedItem as CountryOption ?? CountryCatalog.All[0];
             var customer = _selectedCustomerId is { } selectedId

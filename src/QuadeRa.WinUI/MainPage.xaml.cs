@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace RenveDex;
 
-public sealed partial class MainPage : Page, Microsoft.UI.Xaml.Markup.IComponentConnector
+public sealed partial class MainPage : Page
 {
     #region Edit Invoice
 
