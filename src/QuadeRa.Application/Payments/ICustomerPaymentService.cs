@@ -23,7 +23,7 @@ public interface ICustomerPaymentService
     /// not cancelled, with positive remaining amount net of allocations to other drafts (and, when
     /// excludeInvoiceId is provided, also net of that specific invoice's own allocations so the
     /// caller can build an editable "available payments" picker without double-counting). Order
-    /// matches M15 suggestion rules: payment date descending, created at descending, id descending.
+    /// is payment date descending, created at descending, id descending.
     /// </summary>
     Task<IReadOnlyList<AvailableCustomerPayment>> GetAvailablePaymentsForCustomerAsync(
         Guid customerId,
@@ -46,7 +46,7 @@ public interface ICustomerPaymentService
     /// Removes a draft allocation. Only valid when the parent payment is still in Draft
     /// (not issued, not cancelled) so issued allocations are never silently undone.
     /// Throws <see cref="InvalidOperationException"/> when the allocation is bound to a
-    /// finalized document; issued invoices/payments are permanent in MVP.
+    /// finalized document; issued invoices/payments are permanent.
     /// </summary>
     Task RemoveDraftAllocationAsync(Guid allocationId, CancellationToken cancellationToken = default);
 

@@ -37,8 +37,7 @@ public sealed class BackupService : IBackupService
             SqliteConnection.ClearAllPools();
             if (File.Exists(tempDb)) File.Delete(tempDb);
         }
-        var fileInfo = new FileInfo(filePath);
-        return new BackupInfo(filePath, timestamp, fileInfo.Length);
+        return new BackupInfo(filePath, timestamp, new FileInfo(filePath).Length);
     }
     public Task<IReadOnlyList<BackupInfo>> GetBackupsAsync(CancellationToken cancellationToken = default)
     {

@@ -138,7 +138,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
             column.Item().PaddingTop(14).LineHorizontal(1).LineColor(accent);
         });
         private void Content(IContainer container) => container.Column(column => {
-            if (invoice.DocumentType == InvoiceDocumentType.Correction) column.Item().PaddingBottom(12).Background(Colors.Grey.Lighten4).Padding(10).Column(c => { var content = c.Item(); content.Text($"Korekta do faktury {DisplayInvoiceNumber(invoice.OriginalInvoiceNumber ?? string.Empty)} z dnia {invoice.OriginalIssueDate:dd.MM.yyyy}").SemiBold(); c.Item().Text("Powód korekty: " + (invoice.CorrectionReason ?? string.Empty)); if (correctionSummary is { }) { c.Item().PaddingTop(6).Text($"PRZED: {correctionSummary.Before:N2} {invoice.CurrencyCode}"); c.Item().Text($"PO: {correctionSummary.After:N2} {invoice.CurrencyCode}"); c.Item().Text($"RÓŻNICA: {correctionSummary.Difference:+0.00;-0.00;0.00} {invoice.CurrencyCode}").SemiBold(); } });
+            if (invoice.DocumentType == InvoiceDocumentType.Correction) column.Item().PaddingBottom(12).Background(Colors.Grey.Lighten4).Padding(10).Column(c => { c.Item().Text($"Korekta do faktury {DisplayInvoiceNumber(invoice.OriginalInvoiceNumber ?? string.Empty)} z dnia {invoice.OriginalIssueDate:dd.MM.yyyy}").SemiBold(); c.Item().Text("Powód korekty: " + (invoice.CorrectionReason ?? string.Empty)); if (correctionSummary is { }) { c.Item().PaddingTop(6).Text($"PRZED: {correctionSummary.Before:N2} {invoice.CurrencyCode}"); c.Item().Text($"PO: {correctionSummary.After:N2} {invoice.CurrencyCode}"); c.Item().Text($"RÓŻNICA: {correctionSummary.Difference:+0.00;-0.00;0.00} {invoice.CurrencyCode}").SemiBold(); } });
             column.Item().Row(row => {
                 row.RelativeItem().Element(e => Party(e, "SPRZEDAWCA", invoice.SellerSnapshot?.Name, invoice.SellerSnapshot?.Address, invoice.SellerSnapshot?.PostalCode, invoice.SellerSnapshot?.City, invoice.SellerSnapshot?.TaxIdentifier));
                 row.ConstantItem(24);
@@ -174,7 +174,7 @@ public sealed class InvoicePdfService : IInvoicePdfService
             var account = invoice.PaymentAccountSnapshot?.Trim();
             if (string.IsNullOrWhiteSpace(method) && string.IsNullOrWhiteSpace(account)) return [];
             if (string.IsNullOrWhiteSpace(method)) return [account!];
-            if (string.IsNullOrWhiteSpace(account)) return [method!];
+            if (string.IsNullOrWhiteSpace(account)) return [method];
             // Rachunki bankowe mogły być zapisywane z dopiskiem metody i waluty.
             // Faktura pokazuje je bez tych dopisków.
             var value = account;

@@ -13,9 +13,9 @@ public sealed class InvoiceRegisterService(InvoiceDbContext dbContext) : IInvoic
         var query = dbContext.Invoices.AsNoTracking().Include(x => x.Items).AsQueryable();
         if (filter.ArchivedOnly) query = query.Where(x => x.IsArchived);
         else if (!filter.IncludeArchived) query = query.Where(x => !x.IsArchived);
-        if (filter.DocumentType is not null) query = query.Where(x => (int)x.DocumentType == (int)filter.DocumentType);
-        if (filter.PaymentStatus is not null) query = query.Where(x => (int)x.PaymentStatus == (int)filter.PaymentStatus);
-        if (filter.Status is not null) query = query.Where(x => (int)x.Status == (int)filter.Status);
+        if (filter.DocumentType is not null) query = query.Where(x => x.DocumentType == filter.DocumentType);
+        if (filter.PaymentStatus is not null) query = query.Where(x => x.PaymentStatus == filter.PaymentStatus);
+        if (filter.Status is not null) query = query.Where(x => x.Status == filter.Status);
         if (filter.DateFrom is not null) query = query.Where(x => x.IssueDate >= filter.DateFrom.Value);
         if (filter.DateTo is not null) query = query.Where(x => x.IssueDate <= filter.DateTo.Value);
         if (filter.CustomerId is not null) query = query.Where(x => x.CustomerId == filter.CustomerId);

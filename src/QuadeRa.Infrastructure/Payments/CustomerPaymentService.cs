@@ -86,7 +86,7 @@ public sealed class CustomerPaymentService : ICustomerPaymentService
             ?? throw new InvalidOperationException("Nie znaleziono draftu.");
         var payment = await _db.CustomerPayments.FirstOrDefaultAsync(x => x.Id == customerPaymentId, cancellationToken)
             ?? throw new InvalidOperationException("Nie znaleziono wpłaty.");
-        if (invoice.Status != Domain.Enums.InvoiceStatus.Draft) throw new InvalidOperationException("M5 alokuje tylko do draftu.");
+        if (invoice.Status != InvoiceStatus.Draft) throw new InvalidOperationException("M5 alokuje tylko do draftu.");
         if (invoice.CustomerId != payment.CustomerId) throw new InvalidOperationException("Wpłata należy do innego odbiorcy.");
         if (!string.Equals(invoice.CurrencyCode, payment.CurrencyCode, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Waluta wpłaty nie zgadza się z walutą faktury.");
         if (payment.CancelledAtUtc is not null) throw new InvalidOperationException("Wpłata została anulowana.");

@@ -14,11 +14,11 @@ public sealed class DatabaseInitializer(
         appPathService.EnsureDirectories();
         logger.LogInformation("Applying database migrations.");
         await dbContext.Database.MigrateAsync(cancellationToken);
-        await EnsureM4InvoiceColumnsAsync(cancellationToken);
-        await EnsureM5TablesAsync(cancellationToken);
+        await EnsureInvoiceColumnsAsync(cancellationToken);
+        await EnsurePaymentAllocationsTableAsync(cancellationToken);
     }
 
-    private async Task EnsureM4InvoiceColumnsAsync(CancellationToken cancellationToken)
+    private async Task EnsureInvoiceColumnsAsync(CancellationToken cancellationToken)
     {
         var invoiceColumns = await dbContext.Database
             .SqlQueryRaw<string>("SELECT name AS Value FROM pragma_table_info('Invoices')")
@@ -105,7 +105,7 @@ public sealed class DatabaseInitializer(
             """, cancellationToken);
     }
 
-    private async Task EnsureM5TablesAsync(CancellationToken cancellationToken)
+    private async Task EnsurePaymentAllocationsTableAsync(CancellationToken cancellationToken)
     {
         var allocationsTableExists = await dbContext.Database
             .SqlQueryRaw<int>("SELECT COUNT(*) AS Value FROM sqlite_master WHERE type = 'table' AND name = 'PaymentAllocations'")

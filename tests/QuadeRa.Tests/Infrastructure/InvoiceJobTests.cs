@@ -60,7 +60,7 @@ public sealed class InvoiceJobTests
         Assert.Equal((InvoiceStatus.Issued, "Branofen Sp. z o.o.", "Żabka Łódź S.A."), (first.Status, first.SellerSnapshot!.Name, first.CustomerSnapshot!.Name));
         Assert.Equal(("Przelew", $"Rachunek główny: {Seed.Iban} (PLN)"), (first.PaymentMethodSnapshot, first.PaymentAccountSnapshot));
         Assert.NotNull(first.IssuedAt);
-        Assert.Equal(231, (await app.RunAsync<QuadeRa.Application.Configuration.IConfigurationService, InvoiceSequence>(x => x.GetInvoiceSequenceAsync())).LastNumber);
+        Assert.Equal(231, (await app.RunAsync<IConfigurationService, InvoiceSequence>(x => x.GetInvoiceSequenceAsync())).LastNumber);
         var nextYear = await app.DraftAsync(customerId, ("Rama", 1, 10));
         nextYear.IssueDate = new DateOnly(Year + 1, 1, 4);
         await app.RunAsync<IInvoiceDraftService>(x => x.SaveDraftAsync(nextYear));
@@ -78,7 +78,7 @@ public sealed class InvoiceJobTests
     {
         using var app = await TestApp.StartAsync();
         var original = await app.IssuedInvoiceAsync(("Okno", 2, 1000));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => app.RunAsync<IInvoiceCorrectionService>(x => x.CreateCorrectionDraftAsync((Guid.NewGuid()))));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => app.RunAsync<IInvoiceCorrectionService>(x => x.CreateCorrectionDraftAsync(Guid.NewGuid())));
         var draft = await app.DraftAsync(original.CustomerId!.Value, ("Drzwi", 1, 10));
         Assert.Equal("Korektę można wystawić tylko do wystawionej faktury.", (await Assert.ThrowsAsync<InvalidOperationException>(() => app.RunAsync<IInvoiceCorrectionService>(x => x.CreateCorrectionDraftAsync(draft.Id)))).Message);
 
